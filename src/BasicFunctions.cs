@@ -244,6 +244,14 @@ namespace Dimethyl_Quantification
         }
 
         /// <summary>
+        /// Writes a progress message to the console.
+        /// </summary>
+        public static void showConsoleMessage(string message)
+        {
+            Console.WriteLine(message);
+        }
+
+        /// <summary>
         /// The added mass of a dimethyl tag: two CH3 groups replace two amine hydrogens, with the
         /// listed isotope substitutions. Any unlisted channel gives 0.
         /// </summary>

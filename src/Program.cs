@@ -52,7 +52,7 @@ namespace Dimethyl_Quantification
                 Console.WriteLine("3. Reading quant.state\n");
                 // quant.state must sit next to files.txt, because the working directory was moved
                 // there.
-                string stateFilepath = Directory.GetCurrentDirectory() + "\\quant.state";
+                string stateFilepath = Path.Combine(Directory.GetCurrentDirectory(), "quant.state");
 
                 parameters = new ReadQuantState(stateFilepath);
 

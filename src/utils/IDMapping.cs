@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Dimethyl_Quantification.DataModels;
 using pepXML;
 
 namespace Dimethyl_Quantification.utils

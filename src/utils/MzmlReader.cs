@@ -75,6 +75,10 @@ namespace Dimethyl_Quantification.utils
         /// </summary>
         public uint scanNumber { get; set; }
         public float basePeakAbundance { get; set; }
+        /// <summary>
+        /// True when the spectrum carries the "profile spectrum" cvParam, false for centroid.
+        /// </summary>
+        public bool isProfile { get; set; }
         public float[] moverZ { get; set; }
         /// <summary>
         /// These stay 0 for spectra with no precursor isolation window.
@@ -247,7 +251,7 @@ namespace Dimethyl_Quantification.utils
         /// The reader must be on a spectrum start tag when this is called. The method never returns
         /// null.
         /// </summary>
-        private Spectrum readSpectrum(XmlReader reader)
+        internal Spectrum readSpectrum(XmlReader reader)
         {
             Spectrum spectrum = new Spectrum();
             string id = reader.GetAttribute("id");
@@ -261,6 +265,8 @@ namespace Dimethyl_Quantification.utils
                 {
                     string name = reader.GetAttribute("name");
                     string value = reader.GetAttribute("value");
+                    if (name == "profile spectrum")
+                        spectrum.isProfile = true;
                     if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(name))
                     {
                         // float.Parse and byte.Parse use the current culture, so a decimal-comma
