@@ -189,7 +189,7 @@ namespace d2ome_Miscellaneous_Functions
         /// Warps the sample chromatogram onto the reference and returns the matched segment
         /// boundaries as (reference RT, sample RT) pairs in minutes.
         /// </summary>
-        internal static List<float[]> warp(float[][] reference, float[][] sample)
+        static List<float[]> warp(float[][] reference, float[][] sample)
         {
             // Both chromatograms go onto one uniform grid, at the reference's scan spacing or
             // coarser where the grid would grow past nMaxGridPoints.

@@ -42,15 +42,17 @@ namespace Dimethyl_Quantification
                     if (!peptide.passedConsistency(parameters.PeptideConsistency))
                         continue;
 
-                    foreach (int i in Enumerable.Range(0, peptide.identifiedExperimentsIndex.Count).OrderBy(x => peptide.identifiedExperimentsIndex[x]))
+                    List<PeptideHolder> holders = Enumerable.Range(0, peptide.identifiedExperimentsIndex.Count)
+                        .Select(i => allExperiments.ExperimentsList[peptide.identifiedExperimentsIndex[i]].ProteinsList[peptide.identifiedProteinsIndex[i]].Peptides[peptide.identifiedPeptidesIndex[i]]).ToList();
+                    foreach (int i in Enumerable.Range(0, holders.Count).OrderBy(x => peptide.identifiedExperimentsIndex[x]))
                     {
                         ProteinCollection experiment = allExperiments.ExperimentsList[peptide.identifiedExperimentsIndex[i]];
-                        PeptideHolder holder = experiment.ProteinsList[peptide.identifiedProteinsIndex[i]].Peptides[peptide.identifiedPeptidesIndex[i]];
+                        PeptideHolder holder = holders[i];
                         quantRows.Add(getRow(peptide.Sequence, holder.nCharge, holder.SeqMass, experiment.smzML, experiment.fExperimentTime, experiment.fBWE, holder.dIonscore,
                                              holder.dIsotopes[1, 0], holder.dIsotopes[1, 1], holder.dIsotopes[1, 2], holder.dIsotopes[1, 3], holder.dIsotopes[1, 4], holder.dIsotopes[1, 5], holder.w[0]));
                     }
 
-                    TurnoverRateGOF result = getRateConstant(allExperiments, peptide, times, bwe, basePeaks);
+                    TurnoverRateGOF result = getRateConstant(allExperiments, peptide, holders, times, bwe, basePeaks);
                     results.Add(result);
                     List<object> row = new List<object>() { result.peptide, result.UniquePeptide, result.charge, peptide.NEH, result.seqMass, result.k,
                                                             result.rate_lowerbound, result.rate_upperbound, result.IO_asymp, result.fI0_IsotpeAccuracy,
@@ -83,13 +85,11 @@ namespace Dimethyl_Quantification
         /// One peptide's fit: a point per files.txt line, I0 = the M0 fraction of the labelled
         /// holder over that of the reference holder of the line, NaN where either was not
         /// quantified; then k >= 0 minimising the squared distance to get_I0_t, and the fit's
-        /// statistics.
+        /// statistics. holders[i] is the peptide's holder at position i of its identification lists.
         /// </summary>
-        internal static TurnoverRateGOF getRateConstant(ExperimentCollection allExperiments, PeptideDetailInfo peptide, List<float> times, float bwe,
-                                                        Dictionary<string, float> basePeaks)
+        static TurnoverRateGOF getRateConstant(ExperimentCollection allExperiments, PeptideDetailInfo peptide, List<PeptideHolder> holders, List<float> times,
+                                               float bwe, Dictionary<string, float> basePeaks)
         {
-            List<PeptideHolder> holders = Enumerable.Range(0, peptide.identifiedExperimentsIndex.Count)
-                .Select(i => allExperiments.ExperimentsList[peptide.identifiedExperimentsIndex[i]].ProteinsList[peptide.identifiedProteinsIndex[i]].Peptides[peptide.identifiedPeptidesIndex[i]]).ToList();
             float[] theoreticIsotopes = new float[] { peptide.M0, peptide.M1, peptide.M2, peptide.M3, peptide.M4, peptide.M5 };
             double theoreticM0 = theoreticIsotopes[0] / theoreticIsotopes.Sum();
 
