@@ -304,9 +304,8 @@ namespace Dimethyl_Quantification
                     !(BasicFunctions.getMassDiffInPPM(modmass, Constants.massDiff_HeavyChannel) < 15)
                     )
                 {
-                    // Modification masses are added directly to the m/z value without dividing by
-                    // the charge.
-                    d_mz = d_mz + modmass;
+                    // A modification's mass adds its share per charge to the m/z value.
+                    d_mz = d_mz + modmass / peptide.nCharge;
                 }
                     
             }
@@ -551,7 +550,7 @@ namespace Dimethyl_Quantification
                 if (!double.IsNaN((double) estimated_points[i]))
                     sum += Math.Pow(estimated_points[i] - theoretical_points[i], 2);
             }
-            return Math.Sqrt(sum / estimated_points.Count());
+            return Math.Sqrt(sum / estimated_points.Count(x => !double.IsNaN(x)));
         }
 
 
@@ -662,7 +661,7 @@ namespace Dimethyl_Quantification
 
         /// <summary>
         /// Gives a standard error for the rate: the square root of the residual variance (n-1 dof)
-        /// divided by the sum of t^2*(fit - asymptote/M0)^2. M0 is a percentage, so the asymptote
+        /// divided by the sum of t^2*(fit - asymptote)^2. M0 is a percentage, so the asymptote
         /// is scaled by 1/100. Any exception yields 0.
         /// </summary>
         public static double sigma(List<double> experimental_points, List<double> theoretical_points, double M0, double Exchangeable_Hydrogens, double bwe,List<float> experimentTime)
@@ -679,7 +678,7 @@ namespace Dimethyl_Quantification
                     {
                         double fitted_point = theoretical_points[i];
                         sigma += Math.Pow(experimental_points[i] - fitted_point, 2);
-                        allvariances += Math.Pow((double)experimentTime[i], 2) * Math.Pow(fitted_point - asymtotemean / M0, 2);
+                        allvariances += Math.Pow((double)experimentTime[i], 2) * Math.Pow(fitted_point - asymtotemean, 2);
                     }
                 }
                 // If the denominator sum is zero, the result is NaN rather than infinity.

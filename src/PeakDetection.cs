@@ -89,7 +89,7 @@ namespace Dimethyl_Quantification
             // profile setting returns false here.
             if (uMS1_Type != MS1Mode)
             {
-                Console.WriteLine("MS1 data type specified in quant.state file is %d \n", uMS1_Type);
+                Console.WriteLine("MS1 data type specified in quant.state file is {0} \n", uMS1_Type);
                 return false;
             }
             return true;
@@ -110,9 +110,10 @@ namespace Dimethyl_Quantification
         }
         /// <summary>
         /// Returns one IsotopeProfile per accepted scan inside the widened elution window, in scan
-        /// order. Each accepted scan is flagged with bQuantify for the first integratepeak
-        /// overload. expTime is not read in this method. An empty list means no scan passed, or the
-        /// first scan in the file was not profile mode.
+        /// order. Flags left by earlier searches are cleared first, and each accepted scan is
+        /// flagged with bQuantify for the first integratepeak overload. expTime is not read in
+        /// this method. An empty list means no scan passed, or the first scan in the file was not
+        /// profile mode.
         /// </summary>
         public List<IsotopeProfile> getIsotopeProfiles(PeptideHolder peptide, float expTime = 0)
         {
@@ -177,6 +178,10 @@ namespace Dimethyl_Quantification
             // Once a point in the scan lies more than ten tolerances past M5, no later point can
             // belong to this isotope envelope, so the scan is evaluated at that point.
             moverZ_M_precursor_peak = moverZ_M5 + 10 * MassDifferenceINPPM;
+
+            // Only the scans this search accepts may be summed by integratepeak.
+            for (i = 0; i < mzml.FullScanChromatogram.Count; i++)
+                mzml.FullScanChromatogram[i].bQuantify = false;
 
             // Scans must be ordered by retention time. The loop stops at the first scan past
             // theretTimeMax.
@@ -760,11 +765,11 @@ namespace Dimethyl_Quantification
             return new List<float> { StartTime, EndTime };
         }
         /// <summary>
-        /// Sums the closest M0 to M5 intensities over the flagged scans from fStartTime onward. It
-        /// then adjusts M3 to M5 against the expected ratios in fLabeledIsotopes and replaces
-        /// peptide.dIsotopes with a new 2×6 array whose row 1 holds the result. fLabeledIsotopes
-        /// needs at least six entries. It always returns 0. A negative start or end time leaves
-        /// dIsotopes untouched.
+        /// Sums the closest M0 to M5 intensities over the flagged scans from fStartTime to
+        /// fEndTime. It then adjusts M3 to M5 against the expected ratios in fLabeledIsotopes and
+        /// replaces peptide.dIsotopes with a new 2×6 array whose row 1 holds the result.
+        /// fLabeledIsotopes needs at least six entries. It always returns 0. A negative start or
+        /// end time leaves dIsotopes untouched.
         /// </summary>
         private int integratepeak(PeptideHolder peptide, float fStartTime, float fEndTime, float[] fLabeledIsotopes, float expTime)
         {
@@ -799,17 +804,16 @@ namespace Dimethyl_Quantification
             }
 
             double MassDifferenceINPPM = MassAccuracyPPM * Mass / 1000000;
-            // Cutoff past M5. A scan adds to the sums only when one of its points passes it, so a
-            // scan whose points all lie below the cutoff adds nothing.
+            // Cutoff past M5. A scan adds to the sums when one of its points passes it, or at its
+            // last point when none does.
             double value = moverZ_M5 + 10 * MassDifferenceINPPM;
             for (i = 0; i < mzml.FullScanChromatogram.Count; i++)
             {
                 if (mzml.FullScanChromatogram[i].RetTime >= fStartTime)
                 {
-                    // Only scans flagged by a profile search are summed. The loop stops at the
-                    // first unflagged scan after fEndTime. A flagged scan later than fEndTime is
-                    // still summed.
-                    if (mzml.FullScanChromatogram[i].bQuantify)     // look for within each spectra.
+                    // Only scans flagged by a profile search are summed, and only up to fEndTime.
+                    // The loop stops at the first scan after fEndTime.
+                    if (mzml.FullScanChromatogram[i].bQuantify && mzml.FullScanChromatogram[i].RetTime <= fEndTime)     // look for within each spectra.
                     {
                         theTempM0 = theTempM1 = theTempM2 = theTempM3 = theTempM4 = theTempM5 = 0;
                         theIntM0 = theIntM1 = theIntM2 = theIntM3 = theIntM4 = theIntM5 = 0;
@@ -875,6 +879,10 @@ namespace Dimethyl_Quantification
                                 int_M0 += theIntM0; int_M1 += theIntM1; int_M2 += theIntM2; int_M3 += theIntM3; int_M4 += theIntM4; int_M5 += theIntM5;
                                 break;
                             }
+                        }
+                        if (j == mzml.FullScanChromatogram[i].moverz.Length)
+                        {
+                            int_M0 += theIntM0; int_M1 += theIntM1; int_M2 += theIntM2; int_M3 += theIntM3; int_M4 += theIntM4; int_M5 += theIntM5;
                         }
                         // The flag is cleared so a later call does not sum this scan again.
                         mzml.FullScanChromatogram[i].bQuantify = false;
@@ -1110,8 +1118,8 @@ namespace Dimethyl_Quantification
         }
         /// <summary>
         /// Builds the theoretical six-isotope distribution for a given pxt and neh with
-        /// MassIsotopomers, and normalizes the experimental distribution to sum to 1. Returns 0 for
-        /// every input. theoreticalIostopeProfile needs at least six entries.
+        /// MassIsotopomers, normalizes the experimental distribution to sum to 1, and returns the
+        /// RMSE between the two. theoreticalIostopeProfile needs at least six entries.
         /// </summary>
         public double computeSpectralErrorFromPxt(double pxt, double neh, double[] theoreticalIostopeProfile, double[] current_Exp_isotope_distribution)
         {
@@ -1135,7 +1143,7 @@ namespace Dimethyl_Quantification
 
 
             double theRMSE = BasicFunctions.getRMSE(current_Exp_isotope_distribution.ToList(), theoretical_isotope_distribution.ToList());
-            return 0;
+            return theRMSE;
         }
         /// <summary>
         /// Pairs each scan of the labelled profile with the same scan number in the partner

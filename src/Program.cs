@@ -82,18 +82,18 @@ namespace Dimethyl_Quantification
 
                 Console.WriteLine("6. calling alignment\n");
 
-                // Alignment works on the mzML paths and times in files.txt order, and its result
-                // is keyed by int.
+                // Alignment works on the mzML paths, unquoted as above, and times in files.txt
+                // order, and its result is keyed by int.
                 Dictionary<int, List<ConsistentPeptidesHelper.TraversalResult2>> allPairwiseProcess =
                 RTAlignment.RTAlignment_correlation_optimized_warping(
-                    filestxtInfo.filecontents.Select(x => x.mzML_path).ToList(),
+                    filestxtInfo.filecontents.Select(x => x.mzML_path.Replace('"', ' ').Trim()).ToList(),
                     filestxtInfo.filecontents.Select(x => x.time).ToList());
 
                 Console.WriteLine("7. Match Between Runs\n");
 
 
                 RTAlignment.MBR(allPairwiseProcess, allExperiments, proteinsIndex, peptidesIndex,
-                                      filestxtInfo.filecontents.Select(x => x.mzML_path).ToList(),
+                                      filestxtInfo.filecontents.Select(x => x.mzML_path.Replace('"', ' ').Trim()).ToList(),
                                         filestxtInfo.filecontents.Select(x => x.time).ToList(), parameters);
 
 
@@ -149,8 +149,7 @@ namespace Dimethyl_Quantification
             // read quant.state
             Console.WriteLine("3. Reading quant.state\n");
 
-            // This ReadQuantState is constructed with the directory, and its result is not stored.
-            new ReadQuantState(Directory.GetCurrentDirectory());
+            parameters = new ReadQuantState(Path.Combine(Directory.GetCurrentDirectory(), "quant.state"));
 
 
             // read all the mzid files provided  in files.txt
@@ -176,7 +175,7 @@ namespace Dimethyl_Quantification
 
             Console.WriteLine("6. calling alignment\n");
             RTAlignment.getAlignment(allExperiments, proteinsIndex, peptidesIndex,
-                                               filestxtInfo.filecontents.Select(x => x.mzML_path).ToList(),
+                                               filestxtInfo.filecontents.Select(x => x.mzML_path.Replace('"', ' ').Trim()).ToList(),
                                                                            filestxtInfo.filecontents.Select(x => x.time).ToList(),parameters);
 
             Console.WriteLine("7. Peak detection and quantification\n");
@@ -692,7 +691,7 @@ namespace Dimethyl_Quantification
 
                         }
 
-                        allExperiments_unlabled.ExperimentsList[i].ProteinsList[jj].Peptides[kk].fStartElution = currPeptide.fEndElution;
+                        allExperiments_unlabled.ExperimentsList[i].ProteinsList[jj].Peptides[kk].fStartElution = currPeptide.fStartElution;
                         allExperiments_unlabled.ExperimentsList[i].ProteinsList[jj].Peptides[kk].fEndElution = currPeptide.fEndElution;
                         allExperiments_unlabled.ExperimentsList[i].ProteinsList[jj].Peptides[kk].dIonscore = currPeptide.dIonscore;
                         currPeptide.fTheoreticIsotopes = new float[6];

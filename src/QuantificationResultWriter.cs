@@ -130,7 +130,8 @@ namespace Dimethyl_Quantification
             result.RSquared = BasicFunctions.getRsquared(result.experiment_I0_t, result.predicted_I0_t);
             result.PearsonCorrelation = BasicFunctions.getPearsonCorrelation(result.experiment_I0_t, result.predicted_I0_t);
             result.RMSE = BasicFunctions.getRMSE(result.experiment_I0_t, result.predicted_I0_t);
-            result.sigma = BasicFunctions.sigma(result.experiment_I0_t, result.predicted_I0_t, 100 * theoreticM0, peptide.NEH, bwe, times);
+            // I0 is relative to the reference, so it starts at 100 %.
+            result.sigma = BasicFunctions.sigma(result.experiment_I0_t, result.predicted_I0_t, 100, peptide.NEH, bwe, times);
             List<double> bounds = BasicFunctions.getPeptideRateConfidenceInterval(result.k, result.sigma, result.NDP, theoreticIsotopes,
                                                                                   result.experiment_I0_t, times, peptide.NEH, bwe);
             result.rate_lowerbound = bounds[0];

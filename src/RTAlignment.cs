@@ -50,9 +50,9 @@ namespace Dimethyl_Quantification
                     {
                         string seq = BasicFunctions.getUniquePeptideKey(pep);
                         // Later hits for the same peptide key and experiment overwrite earlier
-                        // ones. Value is end plus half the elution width, e.g. start 10, end 12
-                        // gives 13.
-                        pep_RTlist[( seq, p.identifiedExperimentsIndex[index_i])] = pep.fEndElution + ((pep.fEndElution - pep.fStartElution) / 2);
+                        // ones. Value is the middle of the elution window, e.g. start 10, end 12
+                        // gives 11.
+                        pep_RTlist[( seq, p.identifiedExperimentsIndex[index_i])] = pep.fStartElution + ((pep.fEndElution - pep.fStartElution) / 2);
                     }
                 }
             }
@@ -61,9 +61,8 @@ namespace Dimethyl_Quantification
             // experiments, not time points.
             List<KeyValuePair<(string, float), float>> temp_pep_x = pep_RTlist.Where(x => x.Key.Item2 == 0).OrderBy(x => x.Key.Item1).ToList();
             List<KeyValuePair<(string, float), float>> temp_pep_y = pep_RTlist.Where(x => x.Key.Item2 == 2 && temp_pep_x.Select(y => y.Key.Item1).ToList().Contains(x.Key.Item1)).ToList();
-            // Rebuilt from all experiments, so x can also include entries from experiment 2 or
-            // others for the same peptide, not only experiment 0.
-            temp_pep_x = pep_RTlist.Where(x => temp_pep_y.Select(y => y.Key.Item1).ToList().Contains(x.Key.Item1)).ToList();
+            // Narrowed to the experiment-0 entries of the peptides that experiment 2 also holds.
+            temp_pep_x = pep_RTlist.Where(x => x.Key.Item2 == 0 && temp_pep_y.Select(y => y.Key.Item1).ToList().Contains(x.Key.Item1)).ToList();
             List<float> exp_times = new List<float>();
             List<float> internal_times = new List<float>();
             foreach (var pep in temp_pep_x)
@@ -154,18 +153,20 @@ namespace Dimethyl_Quantification
                         PeptideDetailInfo peptide = peptidesIndex[pep];
                         if (peptide.passedConsistency(parameters.PeptideConsistency))
                         {
-                            List<int> observed_Exp_index = peptide.identifiedExperimentsIndex;
+                            // Copies, so the experiments filled below are not taken as identified
+                            // on the next pass.
+                            List<int> observed_Exp_index = peptide.identifiedExperimentsIndex.ToList();
                             List<int> expIndex = Enumerable.Range(0, allExperiments.ExperimentsList.Count()).ToList().Except(observed_Exp_index).ToList();
-                            List<float> observed_Exp_times = peptide.identifiedExperimentstime;
+                            List<float> observed_Exp_times = peptide.identifiedExperimentstime.ToList();
                             // Missing experiments are taken two at a time; with an odd count the
                             // last one is never filled.
                             List<float> exp_times_doneExp = expIndex.Select(x => all_exp_times[x]).ToList();
                             for (int i = 0; i < exp_times_doneExp.Count() - 1; i = i + 2)
                             {
 
-                                // Filters by position in the peptide's own lists, compared with
-                                // experiment positions, so it relies on those two lining up.
-                                var knownExps = observed_Exp_index.Select((value, index) => new { value, index }).Where(x => experiments_with_nonezero_index.Contains(x.index)).ToList();
+                                // Keeps the identifications made in experiments whose time is not
+                                // zero; index is the position in the peptide's own lists.
+                                var knownExps = observed_Exp_index.Select((value, index) => new { value, index }).Where(x => experiments_with_nonezero_index.Contains(x.value)).ToList();
                                 List<float> knownExp_time = knownExps.Select(x => observed_Exp_times[x.index]).ToList();
                                 List<float> knownExp_retTime = knownExps.Select(x => peptide.identifiedExperimentstime_RT[x.index]).ToList();
                                 List<string> knonwn_exp_names = knownExps.Select(x => allExperiments.ExperimentsList[x.value].sExperimentFile.Split('\\').Last().Replace(".mzid", "")).ToList();
@@ -192,15 +193,11 @@ namespace Dimethyl_Quantification
                                 sample_2.fEndElution = ret_time;
                                 sample_2.bPeptidePassed = true;
 
-                                // Time 0 is recorded for the first of the pair regardless of its
-                                // real experiment time, while the protein lists below use
-                                // exp_times_doneExp[i].
-                                peptide.identifiedExperimentstime.Add(0);
+                                // Each filled experiment is recorded with its own time, as in the
+                                // protein lists below.
+                                peptide.identifiedExperimentstime.Add(exp_times_doneExp[i]);
                                 peptide.identifiedExperimentstime.Add(exp_times_doneExp[i + 1]);
 
-                                // Appending here grows identifiedExperimentsIndex, which
-                                // observed_Exp_index refers to, so later loop passes see the added
-                                // experiments.
                                 peptide.identifiedExperimentsIndex.Add(expIndex[i]);
                                 peptide.identifiedExperimentsIndex.Add(expIndex[i + 1]);
 

@@ -551,10 +551,9 @@ namespace Dimethyl_Quantification.utils
                     // Label masses within 5 ppm of the light or intermediate dimethyl shift are
                     // removed, so only other modifications are added to the precursor mass.
                     double[] d2Ome_peptide_m_z_mod = peptide.dModMasses.Where(k => BasicFunctions.getMassDiffInPPM(massDiff_LightChannel_mascot, k) > 5 && BasicFunctions.getMassDiffInPPM(massDiff_IntermediateChannel_mascot, k) > 5 ).ToArray(); //this gives pepModification results
-                    // This key joins all modification masses, while the dimethyl key at 546 joins
-                    // only the filtered ones. Keys therefore match only when the two label filters
-                    // leave the same mass lists.
-                    string id = peptide.Peptide + "_" + peptide.nCharge.ToString() + "_" + d2Ome_peptide_m_z + "_" + string.Join("#", peptide.dModMasses);
+                    // Like the dimethyl key below, this key joins only the modification masses
+                    // left after the label filter, so a peptide found in both searches matches.
+                    string id = peptide.Peptide + "_" + peptide.nCharge.ToString() + "_" + d2Ome_peptide_m_z + "_" + string.Join("#", d2Ome_peptide_m_z_mod);
                    
                     // Repeat identifications of one key only widen its retention window. The first
                     // PSM keeps its entry and protein accession.

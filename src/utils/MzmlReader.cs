@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO.Compression;
 using MathNet.Numerics.LinearAlgebra.Double;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -255,9 +257,13 @@ namespace Dimethyl_Quantification.utils
         {
             Spectrum spectrum = new Spectrum();
             string id = reader.GetAttribute("id");
-            // Without an id, scanNumber stays 0.
+            // Without an id, scanNumber stays 0. An id with a scan=N part gives N; other vendor
+            // layouts are numbered by the spectrum's index attribute, counted from 1.
             if (id != null && !string.IsNullOrEmpty(id))
-                spectrum.scanNumber = uint.Parse(Regex.Replace(id.Split(' ')[2], "[^0-9]", ""));
+            {
+                Match scan = Regex.Match(id, @"\bscan=(\d+)");
+                spectrum.scanNumber = scan.Success ? uint.Parse(scan.Groups[1].Value) : uint.Parse(reader.GetAttribute("index")) + 1;
+            }
             reader.Read();
             while (!reader.EOF)
             {
@@ -269,12 +275,12 @@ namespace Dimethyl_Quantification.utils
                         spectrum.isProfile = true;
                     if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(name))
                     {
-                        // float.Parse and byte.Parse use the current culture, so a decimal-comma
-                        // locale reads values such as "1.5" differently.
+                        // mzML writes numbers with a decimal point, so they are parsed in the
+                        // invariant culture whatever the machine's locale.
                         if (name == "ms level")
-                            spectrum.msMode = byte.Parse(value);
+                            spectrum.msMode = byte.Parse(value, CultureInfo.InvariantCulture);
                         else if (name == "base peak intensity")
-                            spectrum.basePeakAbundance = float.Parse(value);
+                            spectrum.basePeakAbundance = float.Parse(value, CultureInfo.InvariantCulture);
                     }
                 }
                 else if (reader.Name == "scanList")
@@ -296,7 +302,7 @@ namespace Dimethyl_Quantification.utils
                                     if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(name))
                                     {
                                         if (name == "scan start time")
-                                            spectrum.retTime = float.Parse(value);
+                                            spectrum.retTime = float.Parse(value, CultureInfo.InvariantCulture);
                                     }
                                 }
                                 else if (reader.Name == "scanWindowList")
@@ -344,11 +350,11 @@ namespace Dimethyl_Quantification.utils
                                     if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(name))
                                     {
                                         if (name == "isolation window target m/z")
-                                            spectrum.isolationWindowTargetMoverZ = float.Parse(value);
+                                            spectrum.isolationWindowTargetMoverZ = float.Parse(value, CultureInfo.InvariantCulture);
                                         if (name == "isolation window lower offset")
-                                            spectrum.isolationWindowLowerOffset = float.Parse(value);
+                                            spectrum.isolationWindowLowerOffset = float.Parse(value, CultureInfo.InvariantCulture);
                                         if (name == "isolation window upper offset")
-                                            spectrum.isolationWindowUpperOffset = float.Parse(value);
+                                            spectrum.isolationWindowUpperOffset = float.Parse(value, CultureInfo.InvariantCulture);
                                     }
                                     reader.Read();
                                 }
@@ -371,6 +377,8 @@ namespace Dimethyl_Quantification.utils
                                 reader.Read();
                                 bool isoalates = false;
                                 bool intensities = false;
+                                bool is32Bit = false;
+                                bool isZlib = false;
                                 while (!(reader.Name == "binaryDataArray") || reader.NodeType != XmlNodeType.EndElement)
                                 {
                                     if (reader.Name == "cvParam")
@@ -382,6 +390,10 @@ namespace Dimethyl_Quantification.utils
                                                 isoalates = true;
                                             else if (name == "intensity array")
                                                 intensities = true;
+                                            else if (name == "32-bit float")
+                                                is32Bit = true;
+                                            else if (name == "zlib compression")
+                                                isZlib = true;
                                         }
                                         reader.Read();
                                     }
@@ -391,17 +403,18 @@ namespace Dimethyl_Quantification.utils
                                         // the closing binary tag, so this branch must not call
                                         // Read again or it would skip a node.
                                         string temp_binarystring = reader.ReadElementContentAsString();
-                                        // The two flags are set by the cvParams that come before
+                                        // The flags are set by the cvParams that come before
                                         // binary inside the same binaryDataArray. They are reset
                                         // for each array, so each decoded block goes only to the
-                                        // kind of array its own cvParams named.
+                                        // kind of array its own cvParams named, in the precision
+                                        // and compression they named.
                                         if (intensities)
                                         {
-                                            spectrum.intensity = readBinaryDataAsFloat(temp_binarystring);
+                                            spectrum.intensity = readBinaryDataAsFloat(temp_binarystring, is32Bit, isZlib);
                                         }
                                         if (isoalates)
                                         {
-                                            spectrum.moverZ = readBinaryDataAsFloat(temp_binarystring);
+                                            spectrum.moverZ = readBinaryDataAsFloat(temp_binarystring, is32Bit, isZlib);
                                         }
                                     }
                                     else reader.Read();
@@ -426,18 +439,28 @@ namespace Dimethyl_Quantification.utils
             return spectrum;
         }
 
-        private float[] readBinaryDataAsFloat(string temp_binarystring)
+        private float[] readBinaryDataAsFloat(string temp_binarystring, bool is32Bit, bool isZlib)
         {
             byte[] bytes = Convert.FromBase64String(temp_binarystring);
+            if (isZlib)
+            {
+                using (MemoryStream inflated = new MemoryStream())
+                {
+                    using (ZLibStream zlib = new ZLibStream(new MemoryStream(bytes), CompressionMode.Decompress))
+                        zlib.CopyTo(inflated);
+                    bytes = inflated.ToArray();
+                }
+            }
 
-            // Each value is read as a 64-bit double in the machine's byte order and narrowed to
-            // float. Leftover bytes are dropped, so 24 bytes give 3 values and 27 bytes also give
-            // 3.
-            int numFloats = bytes.Length / 8; // 8 bytes sunce we need 64 bits to read double precision floating point number
+            // Each value is read as a 32-bit float or a 64-bit double, narrowed to float, in the
+            // machine's byte order. Leftover bytes are dropped, so 24 bytes of doubles give 3
+            // values and 27 bytes also give 3.
+            int valueSize = is32Bit ? 4 : 8;
+            int numFloats = bytes.Length / valueSize;
             float[] result = new float[numFloats];
             for (int i = 0; i < numFloats; i++)
             {
-                result[i] = (float)BitConverter.ToDouble(bytes, i * 8);
+                result[i] = is32Bit ? BitConverter.ToSingle(bytes, i * 4) : (float)BitConverter.ToDouble(bytes, i * 8);
             }
 
             return result;
@@ -461,8 +484,12 @@ namespace Dimethyl_Quantification.utils
             // The wrapper elements are entered rather than skipped. Any other element that is not
             // the target is skipped whole, so the header sections are never parsed.
             string[] preNodes = { "indexedmzML", "mzML", "run" };
-            while (reader.Read())
+            // Skip already leaves the reader on the next sibling, which is then examined before
+            // the loop reads on.
+            bool skipped = false;
+            while (skipped || reader.Read())
             {
+                skipped = false;
                 if (reader.NodeType == XmlNodeType.Element)
                 {
                     if (!preNodes.Contains(reader.Name))
@@ -470,6 +497,7 @@ namespace Dimethyl_Quantification.utils
                         if (reader.Name == nodeName)
                             break;
                         reader.Skip();
+                        skipped = true;
                     }
                 }
             }

@@ -134,7 +134,8 @@ namespace Dimethyl_Quantification.Tests
                     string name = Path.Combine(folder, "day" + Times[r]);
                     TestFiles.writeMzML(name + ".mzML", run(r));
                     File.WriteAllText(name + ".mzid", search(r));
-                    lines.Add(string.Format(CultureInfo.InvariantCulture, "{0} {1}.mzML {1}.mzid {2}", Times[r], name, Bwe));
+                    // The first run's paths are quoted, as files.txt allows.
+                    lines.Add(string.Format(CultureInfo.InvariantCulture, r == 0 ? "{0} \"{1}.mzML\" \"{1}.mzid\" {2}" : "{0} {1}.mzML {1}.mzid {2}", Times[r], name, Bwe));
                 }
                 File.WriteAllLines(Path.Combine(folder, "files.txt"), lines);
                 File.WriteAllLines(Path.Combine(folder, "quant.state"), new[]

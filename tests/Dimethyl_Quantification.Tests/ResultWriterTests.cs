@@ -10,7 +10,7 @@ namespace Dimethyl_Quantification.Tests
 {
     public class ResultWriterTests
     {
-        static PeptideHolder holder(string sequence, double mz)
+        internal static PeptideHolder holder(string sequence, double mz)
         {
             return new PeptideHolder()
             {
@@ -21,9 +21,9 @@ namespace Dimethyl_Quantification.Tests
         }
 
         /// <summary>
-        /// Four files.txt lines; SAGEVLDLR is in every experiment, with I0 made by get_I0_t and the
-        /// labelled holder of the second line left unquantified; TAPGEIVNAK is only in the first
-        /// file.
+        /// Four files.txt lines; SAGEVLDLR is in every experiment, with I0 made by get_I0_t, the
+        /// last line's raised by 0.1 %, and the labelled holder of the second line left
+        /// unquantified; TAPGEIVNAK is only in the first file.
         /// </summary>
         [Fact]
         public void fitRecoversTheRateOfItsPointsSkipsUnquantifiedLinesAndInconsistentPeptides()
@@ -72,7 +72,7 @@ namespace Dimethyl_Quantification.Tests
                     if (line == 1)
                         continue;
                     PeptideHolder labelled = experiments.ExperimentsList[2 * line + 1].ProteinsList[0].Peptides[0];
-                    double m0 = referenceM0 * BasicFunctions.get_I0_t(times[line], k, quantified.NEH, bwe);
+                    double m0 = referenceM0 * BasicFunctions.get_I0_t(times[line], k, quantified.NEH, bwe) * (line == 3 ? 1.001 : 1);
                     labelled.dIsotopes[1, 0] = 1e6 * m0;
                     labelled.dIsotopes[1, 1] = 1e6 * (1 - m0);
                     labelled.w[0] = 1e5;
@@ -89,6 +89,14 @@ namespace Dimethyl_Quantification.Tests
                 Assert.Equal(0.01, double.Parse(row[15]), 6);
                 Assert.Equal("NaN", row[18]);
                 Assert.Equal(BasicFunctions.get_I0_t(7, k, quantified.NEH, bwe), double.Parse(row[20]), 6);
+                // RMSE and sigma come from the three measured points; sigma's asymptote is that
+                // of I0, which starts at 1.
+                int[] measured = { 16, 20, 22 };
+                double squares = measured.Sum(i => Math.Pow(double.Parse(row[i]) - double.Parse(row[i + 1]), 2));
+                double asymptote = Math.Pow(1 - bwe / 0.99984426, quantified.NEH);
+                double spread = measured.Select((i, t) => Math.Pow(new[] { 1, 7, 14 }[t] * (double.Parse(row[i + 1]) - asymptote), 2)).Sum();
+                Assert.Equal(1, double.Parse(row[12]) / Math.Sqrt(squares / 3), 6);
+                Assert.Equal(1, double.Parse(row[13]) / Math.Sqrt(squares / 2 / spread), 6);
                 Assert.Equal("sp/P1/TEST", rates[1][0]);
                 Assert.Equal(k, double.Parse(rates[1][1]), 3);
                 Assert.Equal("1", rates[1][4]);
