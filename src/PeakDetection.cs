@@ -31,7 +31,7 @@ namespace Dimethyl_Quantification
         /// <summary>
         /// Fixed at profile mode, so checkMzmlFile always takes the sequential build path.
         /// </summary>
-        int uMS1_Type = (short)next.MS1_PROFILE;
+        int uMS1_Type = (short)MS1_TYPE.MS1_PROFILE;
         int MS1Mode;
         string smzML;
         private double elutionTimeWindow;
@@ -77,11 +77,11 @@ namespace Dimethyl_Quantification
         /// </summary>
         private bool checkMzmlFile()
         {
-            if (uMS1_Type == (short)next.MS1_PROFILE)
+            if (uMS1_Type == (short)MS1_TYPE.MS1_PROFILE)
             {
                 BuildChromatogram((short)METHOD.SEQUENTIAL_CHROMATOGRAM_BUILD);
             }
-            else if (uMS1_Type == (short)next.MS1_CENTROID)
+            else if (uMS1_Type == (short)MS1_TYPE.MS1_CENTROID)
             {
                 BuildChromatogram((short)METHOD.INDEXED_CHROMATOGRAM_BUILD);
             }
@@ -189,7 +189,7 @@ namespace Dimethyl_Quantification
             {
                 // Every scan must be profile mode. The first scan that is not stops the whole
                 // search and returns what has been collected so far.
-                if ((int)next.MS1_PROFILE != mzml.FullScanChromatogram[i].MS_Mode)
+                if ((int)MS1_TYPE.MS1_PROFILE != mzml.FullScanChromatogram[i].MS_Mode)
                 {
                     Console.WriteLine("The MS1 data type in quant.state file was set Centroid\n");
                     Console.WriteLine("This mzML file was processed as Profile for MS1\n");
@@ -456,7 +456,7 @@ namespace Dimethyl_Quantification
 
             for (i = 0; i < mzml.FullScanChromatogram.Count; i++)
             {
-                if ((int)next.MS1_PROFILE != mzml.FullScanChromatogram[i].MS_Mode)
+                if ((int)MS1_TYPE.MS1_PROFILE != mzml.FullScanChromatogram[i].MS_Mode)
                 {
                     Console.WriteLine("The MS1 data type in quant.state file was set Centroid\n");
                     Console.WriteLine("This mzML file was processed as Profile for MS1\n");

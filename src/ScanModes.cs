@@ -3,7 +3,7 @@ namespace d2ome_Pept_Functions
     /// <summary>
     /// How the MS1 spectra of an mzML file are stored.
     /// </summary>
-    public enum next { MS1_PROFILE = 1, MS1_CENTROID = 2 }
+    public enum MS1_TYPE { MS1_PROFILE = 1, MS1_CENTROID = 2 }
 
     /// <summary>
     /// How the full-scan chromatogram is read: spectrum after spectrum, or through the

@@ -32,7 +32,7 @@ namespace XmlMzML
         /// </summary>
         public string sFilemzml;
         /// <summary>
-        /// The mode of the MS1 spectra, a next value.
+        /// The mode of the MS1 spectra, an MS1_TYPE value.
         /// </summary>
         public short shCurrent_MS_Mode;
         /// <summary>
@@ -130,7 +130,7 @@ namespace XmlMzML
             scan.moverz = spectrum.moverZ;
             scan.Intensity = spectrum.intensity;
             scan.ScanNumber = spectrum.scanNumber;
-            scan.MS_Mode = (short)(spectrum.isProfile ? next.MS1_PROFILE : next.MS1_CENTROID);
+            scan.MS_Mode = (short)(spectrum.isProfile ? MS1_TYPE.MS1_PROFILE : MS1_TYPE.MS1_CENTROID);
             scan.bQuantify = false;
             FullScanChromatogram.Add(scan);
 

@@ -33,13 +33,13 @@ namespace Dimethyl_Quantification.Tests
             sequential.SequentialChromatogramBuild();
 
             Assert.Equal(path, sequential.sFilemzml);
-            Assert.Equal((short)next.MS1_PROFILE, sequential.shCurrent_MS_Mode);
+            Assert.Equal((short)MS1_TYPE.MS1_PROFILE, sequential.shCurrent_MS_Mode);
             Assert.Equal(3000f, sequential.fCurrentBasePeak_Ab);
             Assert.Equal(new[] { 10.25f, 10.29f }, sequential.FullScanChromatogram.Select(x => x.RetTime));
             Assert.Equal(new uint[] { 1, 3 }, sequential.FullScanChromatogram.Select(x => x.ScanNumber));
             Assert.Equal(new[] { 500.25f, 500.75f, 1200.5f }, sequential.FullScanChromatogram[0].moverz);
             Assert.Equal(new[] { 3000f, 7.5f }, sequential.FullScanChromatogram[1].Intensity);
-            Assert.All(sequential.FullScanChromatogram, x => Assert.Equal((int)next.MS1_PROFILE, x.MS_Mode));
+            Assert.All(sequential.FullScanChromatogram, x => Assert.Equal((int)MS1_TYPE.MS1_PROFILE, x.MS_Mode));
             Assert.All(sequential.FullScanChromatogram, x => Assert.False(x.bQuantify));
 
             MzML indexed = new MzML(path);
@@ -122,8 +122,8 @@ namespace Dimethyl_Quantification.Tests
             MzML mzml = new MzML(path);
             mzml.SequentialChromatogramBuild();
 
-            Assert.Equal((short)next.MS1_CENTROID, mzml.shCurrent_MS_Mode);
-            Assert.All(mzml.FullScanChromatogram, x => Assert.Equal((int)next.MS1_CENTROID, x.MS_Mode));
+            Assert.Equal((short)MS1_TYPE.MS1_CENTROID, mzml.shCurrent_MS_Mode);
+            Assert.All(mzml.FullScanChromatogram, x => Assert.Equal((int)MS1_TYPE.MS1_CENTROID, x.MS_Mode));
         }
     }
 }
