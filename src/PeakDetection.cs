@@ -119,7 +119,7 @@ namespace Dimethyl_Quantification
         {
             int i, j, iMaxPeakIndex = 0;
 
-            double moverZ_M0, moverZ_M1, moverZ_M2, moverZ_M3, moverZ_M4, moverZ_M5, moverZ_M_precursor_peak, Mz, Max_Mz_M0, Max_Mz_M1, Max_Mz_M2, Max_Mz_M3, Max_Mz_M4, Max_Mz_M5, mass_proton = 1.003354838;
+            double moverZ_M0, moverZ_M1, moverZ_M2, moverZ_M3, moverZ_M4, moverZ_M5, moverZ_M_precursor_peak, Mz, Max_Mz_M0, Max_Mz_M1, Max_Mz_M2, Max_Mz_M3, Max_Mz_M4, Max_Mz_M5;
             float Sum_M0 = 0, Sum_M1 = 0, Sum_M2 = 0, Sum_M3 = 0, Sum_M4 = 0, Sum_M5 = 0, Intensity_M0, Intensity_M1, Intensity_M2, Intensity_M3, Intensity_M4, Intensity_M5, theMax;
             double mz_Filter;
             IsotopeProfile isotopeProfile = new IsotopeProfile();
@@ -169,11 +169,11 @@ namespace Dimethyl_Quantification
             Max_Mz_M5 = Max_Mz_M4 = Max_Mz_M3 = Max_Mz_M2 = Max_Mz_M1 = Max_Mz_M0 = 0;
             // Each isotope peak sits k spacings of 1.003354838 divided by the charge above M0. For
             // example, at m/z 800 and charge 2, M1 is 800.5017 and M5 is 802.5084.
-            moverZ_M5 = Mass + 5 * mass_proton / nCharge;
-            moverZ_M4 = Mass + 4 * mass_proton / nCharge;
-            moverZ_M3 = Mass + 3 * mass_proton / nCharge;
-            moverZ_M2 = Mass + 2 * mass_proton / nCharge;
-            moverZ_M1 = Mass + mass_proton / nCharge;
+            moverZ_M5 = Mass + 5 * Constants.deltaC13 / nCharge;
+            moverZ_M4 = Mass + 4 * Constants.deltaC13 / nCharge;
+            moverZ_M3 = Mass + 3 * Constants.deltaC13 / nCharge;
+            moverZ_M2 = Mass + 2 * Constants.deltaC13 / nCharge;
+            moverZ_M1 = Mass + Constants.deltaC13 / nCharge;
             moverZ_M0 = Mass;
             // Once a point in the scan lies more than ten tolerances past M5, no later point can
             // belong to this isotope envelope, so the scan is evaluated at that point.
@@ -315,17 +315,17 @@ namespace Dimethyl_Quantification
                             // earlier value.
                             for (; extented_ms1_window_index >= 0; extented_ms1_window_index--)
                             {
-                                if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton / 3) <= MassDifferenceINPPM)
+                                if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 / 3) <= MassDifferenceINPPM)
                                     Intensity3M0 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton / 2) <= MassDifferenceINPPM)
+                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 / 2) <= MassDifferenceINPPM)
                                     Intensity3M1 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - 2 * mass_proton / 3) <= MassDifferenceINPPM)
+                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - 2 * Constants.deltaC13 / 3) <= MassDifferenceINPPM)
                                     Intensity3M2 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton * 1) <= MassDifferenceINPPM)
+                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 * 1) <= MassDifferenceINPPM)
                                     Intensity3M3 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton / 4) <= MassDifferenceINPPM)
+                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 / 4) <= MassDifferenceINPPM)
                                     Intensity3M4 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton * 1 > 7 * MassDifferenceINPPM)
+                                else if (mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 * 1 > 7 * MassDifferenceINPPM)
                                 {
                                     break;
                                 }
@@ -405,7 +405,7 @@ namespace Dimethyl_Quantification
         {
             int i, j, iMaxPeakIndex = 0;
 
-            double moverZ_M0, moverZ_M1, moverZ_M2, moverZ_M3, moverZ_M4, moverZ_M5, moverZ_M_precursor_peak, Mz, Max_Mz_M0, Max_Mz_M1, Max_Mz_M2, Max_Mz_M3, Max_Mz_M4, Max_Mz_M5, mass_proton = 1.003354838;
+            double moverZ_M0, moverZ_M1, moverZ_M2, moverZ_M3, moverZ_M4, moverZ_M5, moverZ_M_precursor_peak, Mz, Max_Mz_M0, Max_Mz_M1, Max_Mz_M2, Max_Mz_M3, Max_Mz_M4, Max_Mz_M5;
             float Sum_M0 = 0, Sum_M1 = 0, Sum_M2 = 0, Sum_M3 = 0, Sum_M4 = 0, Sum_M5 = 0, Intensity_M0, Intensity_M1, Intensity_M2, Intensity_M3, Intensity_M4, Intensity_M5, theMax;
             double mz_Filter;
             IsotopeProfile isotopeProfile = new IsotopeProfile();
@@ -446,11 +446,11 @@ namespace Dimethyl_Quantification
             double MassDifferenceINPPM = MassAccuracyPPM * Mass / 1000000;
             //center mass differences in PPM
             Max_Mz_M5 = Max_Mz_M4 = Max_Mz_M3 = Max_Mz_M2 = Max_Mz_M1 = Max_Mz_M0 = 0;
-            moverZ_M5 = Mass + 5 * mass_proton / nCharge;
-            moverZ_M4 = Mass + 4 * mass_proton / nCharge;
-            moverZ_M3 = Mass + 3 * mass_proton / nCharge;
-            moverZ_M2 = Mass + 2 * mass_proton / nCharge;
-            moverZ_M1 = Mass + mass_proton / nCharge;
+            moverZ_M5 = Mass + 5 * Constants.deltaC13 / nCharge;
+            moverZ_M4 = Mass + 4 * Constants.deltaC13 / nCharge;
+            moverZ_M3 = Mass + 3 * Constants.deltaC13 / nCharge;
+            moverZ_M2 = Mass + 2 * Constants.deltaC13 / nCharge;
+            moverZ_M1 = Mass + Constants.deltaC13 / nCharge;
             moverZ_M0 = Mass;
             moverZ_M_precursor_peak = moverZ_M5 + 10 * MassDifferenceINPPM;
 
@@ -563,17 +563,17 @@ namespace Dimethyl_Quantification
 
                             for (; extented_ms1_window_index >= 0; extented_ms1_window_index--)
                             {
-                                if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton / 3) <= MassDifferenceINPPM)
+                                if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 / 3) <= MassDifferenceINPPM)
                                     Intensity3M0 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton / 2) <= MassDifferenceINPPM)
+                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 / 2) <= MassDifferenceINPPM)
                                     Intensity3M1 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - 2 * mass_proton / 3) <= MassDifferenceINPPM)
+                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - 2 * Constants.deltaC13 / 3) <= MassDifferenceINPPM)
                                     Intensity3M2 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton * 1) <= MassDifferenceINPPM)
+                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 * 1) <= MassDifferenceINPPM)
                                     Intensity3M3 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton / 4) <= MassDifferenceINPPM)
+                                else if (Math.Abs(mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 / 4) <= MassDifferenceINPPM)
                                     Intensity3M4 = mzml.FullScanChromatogram[i].Intensity[extented_ms1_window_index];
-                                else if (mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - mass_proton * 1 > 7 * MassDifferenceINPPM)
+                                else if (mzml.FullScanChromatogram[i].moverz[iMaxPeakIndex] - mzml.FullScanChromatogram[i].moverz[extented_ms1_window_index] - Constants.deltaC13 * 1 > 7 * MassDifferenceINPPM)
                                 {
                                     break;
                                 }
@@ -779,7 +779,6 @@ namespace Dimethyl_Quantification
             double theTempM0, theTempM1, theTempM2, theTempM3, theTempM4, theTempM5;
             float theIntM0, theIntM1, theIntM2, theIntM3, theIntM4, theIntM5;
             bool ratioError = false;
-            double mass_proton = 1.003354838;
             // 1.4 means an observed ratio may differ from the expected one by up to 40% before it
             // is corrected.
             double fIsotopeLabelingErrRate = (float)1.4;
@@ -790,11 +789,11 @@ namespace Dimethyl_Quantification
 
             byte nCharge = peptide.nCharge;
             double Mass = peptide.SeqMass;
-            double moverZ_M1 = Mass + 1 * mass_proton / nCharge;
-            double moverZ_M2 = Mass + 2 * mass_proton / nCharge;
-            double moverZ_M3 = Mass + 3 * mass_proton / nCharge;
-            double moverZ_M4 = Mass + 4 * mass_proton / nCharge;
-            double moverZ_M5 = Mass + 5 * mass_proton / nCharge;
+            double moverZ_M1 = Mass + 1 * Constants.deltaC13 / nCharge;
+            double moverZ_M2 = Mass + 2 * Constants.deltaC13 / nCharge;
+            double moverZ_M3 = Mass + 3 * Constants.deltaC13 / nCharge;
+            double moverZ_M4 = Mass + 4 * Constants.deltaC13 / nCharge;
+            double moverZ_M5 = Mass + 5 * Constants.deltaC13 / nCharge;
             // The lower skip margin is a fixed 0.03 in m/z here, not the ppm tolerance used in the
             // profile search.
             double offset = 0.03;
@@ -995,7 +994,6 @@ namespace Dimethyl_Quantification
             double mass_M0_potion = 0, mass_M1_potion = 0, mass_M2_potion = 0, mass_M3_potion = 0, mass_M4_potion = 0, mass_M5_potion = 0, Intensity_M0 = 0, int_M0 = 0, int_M1 = 0, int_M2 = 0, int_M3 = 0, int_M4 = 0, int_M5 = 0, notFilterMass, pk3M0, pk3M1, pk3M2, pk3M3, pk3M4, pk3M5, sum;
             float theTempM0, theTempM1, theTempM2, theTempM3, theTempM4, theTempM5, theIntM0, theIntM1, theIntM2, theIntM3, theIntM4, theIntM5;
             bool ratioError = false;
-            double mass_proton = 1.003354838;
             double fIsotopeLabelingErrRate = (float)1.4;
             // The value matches that in the Labeling Constants file.
             // The percentage difference between theoretical and observed ratios
@@ -1004,11 +1002,11 @@ namespace Dimethyl_Quantification
 
             byte nCharge = peptide.nCharge;
             double Mass = peptide.SeqMass;
-            double moverZ_M1 = Mass + 1 * mass_proton / nCharge;
-            double moverZ_M2 = Mass + 2 * mass_proton / nCharge;
-            double moverZ_M3 = Mass + 3 * mass_proton / nCharge;
-            double moverZ_M4 = Mass + 4 * mass_proton / nCharge;
-            double moverZ_M5 = Mass + 5 * mass_proton / nCharge;
+            double moverZ_M1 = Mass + 1 * Constants.deltaC13 / nCharge;
+            double moverZ_M2 = Mass + 2 * Constants.deltaC13 / nCharge;
+            double moverZ_M3 = Mass + 3 * Constants.deltaC13 / nCharge;
+            double moverZ_M4 = Mass + 4 * Constants.deltaC13 / nCharge;
+            double moverZ_M5 = Mass + 5 * Constants.deltaC13 / nCharge;
             double offset = 0.03;
             if (fStartTime < 0 || fEndTime < 0)
             {

@@ -31,16 +31,15 @@ namespace Dimethyl_Quantification.utils
             IsotopeProfile ip;
            
             // Calculate the isotope peak masses
-            double dM1 = 1.003354838;
             double delta_mass = 20; //ppm
 
             // Isotope peaks are spaced by the neutron mass over the charge, e.g. about 0.5017 m/z
             // apart at charge 2.
-            double dM2 = dMonoPrecur + 1 * dM1 / nCharge;
-            double dM3 = dMonoPrecur + 2 * dM1 / nCharge;
-            double dM4 = dMonoPrecur + 3 * dM1 / nCharge;
-            double dM5 = dMonoPrecur + 4 * dM1 / nCharge;
-            double dM6 = dMonoPrecur + 5 * dM1 / nCharge;
+            double dM2 = dMonoPrecur + 1 * Constants.deltaC13 / nCharge;
+            double dM3 = dMonoPrecur + 2 * Constants.deltaC13 / nCharge;
+            double dM4 = dMonoPrecur + 3 * Constants.deltaC13 / nCharge;
+            double dM5 = dMonoPrecur + 4 * Constants.deltaC13 / nCharge;
+            double dM6 = dMonoPrecur + 5 * Constants.deltaC13 / nCharge;
 
 
             //This si for deltaDelta
@@ -202,31 +201,31 @@ namespace Dimethyl_Quantification.utils
 
                                 // Branch order matters: a peak that fits more than one spacing
                                 // takes the first matching branch.
-                                if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - dM1/3) <= deltaDeltaMassDAa)
+                                if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13/3) <= deltaDeltaMassDAa)
                                 {
                                     dIntensity_M3 = ms1[i].intensity[k];
 
                                 }
-                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - dM1/2) <= deltaDeltaMassDAa)
+                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13/2) <= deltaDeltaMassDAa)
                                 {
                                     dIntensity_M2 = ms1[i].intensity[k];
 
                                 }
-                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k]- 2*dM1/3) <= deltaDeltaMassDAa) 
+                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k]- 2*Constants.deltaC13/3) <= deltaDeltaMassDAa) 
                                 {
                                       dIntensity_M1 = ms1[i].intensity[k]; 
                                 }
-                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - dM1) <= deltaDeltaMassDAa)
+                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13) <= deltaDeltaMassDAa)
                                 {
                                     dIntensity_M0 = ms1[i].intensity[k];
 
                                 }
-                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - dM1/4) <= deltaDeltaMassDAa)
+                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13/4) <= deltaDeltaMassDAa)
                                 {
                                     dIntensity_P1 = ms1[i].intensity[k];
 
                                 }
-                                else if (ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - dM1 > deltaDeltaMassDAa*7)
+                                else if (ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13 > deltaDeltaMassDAa*7)
                                 {
                                     break;
                                 }
@@ -538,9 +537,6 @@ namespace Dimethyl_Quantification.utils
             Dictionary<string, PSMInfoFromMzID> d2omeFormatedID = new Dictionary<string, PSMInfoFromMzID>();
             List<PeptideEntry> d2omeAllPeptids = new List<PeptideEntry>();
 
-            double massDiff_LightChannel_mascot = 28.0312995910645; //THIS IS mostly what we need to change for different experiments
-            double massDiff_IntermediateChannel_mascot = 32.0564079284668;
-
             foreach (var protein in d2omeRead.ProteinResultList)
             {
                 d2omeAllPeptids.AddRange(protein.PeptideList);
@@ -550,7 +546,7 @@ namespace Dimethyl_Quantification.utils
                     double d2Ome_peptide_m_z = BasicFunctions.getPeptideMass(peptide.Peptide, peptide.nCharge);
                     // Label masses within 5 ppm of the light or intermediate dimethyl shift are
                     // removed, so only other modifications are added to the precursor mass.
-                    double[] d2Ome_peptide_m_z_mod = peptide.dModMasses.Where(k => BasicFunctions.getMassDiffInPPM(massDiff_LightChannel_mascot, k) > 5 && BasicFunctions.getMassDiffInPPM(massDiff_IntermediateChannel_mascot, k) > 5 ).ToArray(); //this gives pepModification results
+                    double[] d2Ome_peptide_m_z_mod = peptide.dModMasses.Where(k => BasicFunctions.getMassDiffInPPM(Constants.massDiff_LightChannel_mascot, k) > 5 && BasicFunctions.getMassDiffInPPM(Constants.massDiff_IntermediateChannel_mascot, k) > 5 ).ToArray(); //this gives pepModification results
                     // Like the dimethyl key below, this key joins only the modification masses
                     // left after the label filter, so a peptide found in both searches matches.
                     string id = peptide.Peptide + "_" + peptide.nCharge.ToString() + "_" + d2Ome_peptide_m_z + "_" + string.Join("#", d2Ome_peptide_m_z_mod);
@@ -595,8 +591,8 @@ namespace Dimethyl_Quantification.utils
                 foreach (var peptide in protein.PeptideList)
                 {
                     double dimthyl_peptide_m_z = BasicFunctions.getPeptideMass(peptide.Peptide, peptide.nCharge);
-                    double[] dimthyl_peptide_m_z_mod = peptide.dModMasses.Where(k => BasicFunctions.getMassDiffInPPM(massDiff_LightChannel_mascot, k) > 5 && BasicFunctions.getMassDiffInPPM(massDiff_IntermediateChannel_mascot, k) > 5).ToArray();
-                    string id = peptide.Peptide + "_" + peptide.nCharge.ToString() + "_" + dimthyl_peptide_m_z + "_" + string.Join("#", peptide.dModMasses.Where(k => BasicFunctions.getMassDiffInPPM(massDiff_LightChannel_mascot, k) > 5 && BasicFunctions.getMassDiffInPPM(massDiff_IntermediateChannel_mascot, k) > 5).ToArray());
+                    double[] dimthyl_peptide_m_z_mod = peptide.dModMasses.Where(k => BasicFunctions.getMassDiffInPPM(Constants.massDiff_LightChannel_mascot, k) > 5 && BasicFunctions.getMassDiffInPPM(Constants.massDiff_IntermediateChannel_mascot, k) > 5).ToArray();
+                    string id = peptide.Peptide + "_" + peptide.nCharge.ToString() + "_" + dimthyl_peptide_m_z + "_" + string.Join("#", peptide.dModMasses.Where(k => BasicFunctions.getMassDiffInPPM(Constants.massDiff_LightChannel_mascot, k) > 5 && BasicFunctions.getMassDiffInPPM(Constants.massDiff_IntermediateChannel_mascot, k) > 5).ToArray());
 
                     if (dimethylFormatedID.Keys.Contains(id))
                     {
@@ -645,9 +641,9 @@ namespace Dimethyl_Quantification.utils
                 // The precursor m/z is built from the sequence m/z, plus other modifications over
                 // the charge, plus one label for the N-terminus and one per lysine.
                 double dIdentifiedPeptide_dM0 = (psm.m_z_seq + psm.modmass.Sum() / psm.charge);
-                dIdentifiedPeptide_dM0 = (float)(dIdentifiedPeptide_dM0 + massDiff_LightChannel_mascot / psm.charge);
+                dIdentifiedPeptide_dM0 = (float)(dIdentifiedPeptide_dM0 + Constants.massDiff_LightChannel_mascot / psm.charge);
 
-                dIdentifiedPeptide_dM0 = (float)(dIdentifiedPeptide_dM0 + psm.peptide.Count(x => x == 'K') * massDiff_LightChannel_mascot / psm.charge);
+                dIdentifiedPeptide_dM0 = (float)(dIdentifiedPeptide_dM0 + psm.peptide.Count(x => x == 'K') * Constants.massDiff_LightChannel_mascot / psm.charge);
 
 
                 List<IsotopeProfileLight> lstProfiles = getIsotopeProfilesFromMS1(mzmlreader.MS1, start_rt, end_rt, dIdentifiedPeptide_dM0, psm.charge);
@@ -655,9 +651,9 @@ namespace Dimethyl_Quantification.utils
 
 
                 double dIdentifiedPeptide_dM0_inter = (psm.m_z_seq + psm.modmass.Sum() / psm.charge);
-                dIdentifiedPeptide_dM0_inter = (float)(dIdentifiedPeptide_dM0_inter + massDiff_IntermediateChannel_mascot / psm.charge);
+                dIdentifiedPeptide_dM0_inter = (float)(dIdentifiedPeptide_dM0_inter + Constants.massDiff_IntermediateChannel_mascot / psm.charge);
 
-                dIdentifiedPeptide_dM0_inter = (float)(dIdentifiedPeptide_dM0_inter + psm.peptide.Count(x => x == 'K') * massDiff_IntermediateChannel_mascot/ psm.charge);
+                dIdentifiedPeptide_dM0_inter = (float)(dIdentifiedPeptide_dM0_inter + psm.peptide.Count(x => x == 'K') * Constants.massDiff_IntermediateChannel_mascot/ psm.charge);
 
 
                 List<IsotopeProfileLight> lstProfiles_inter = getIsotopeProfilesFromMS1(mzmlreader.MS1, start_rt, end_rt, dIdentifiedPeptide_dM0_inter, psm.charge);
