@@ -179,7 +179,7 @@ namespace Dimethyl_Quantification
                 }
             }
             // The return code is not checked. X keeps whatever the solver wrote.
-            int ret = NonNegativeLeastSquares_3(a, 6, 6, M, X);
+            NonNegativeLeastSquares_3(a, 6, 6, M, X);
 
             //compute sum 
             double Sum = 0.0;
@@ -491,7 +491,6 @@ namespace Dimethyl_Quantification
             {
                 allDifferneces.Add(Math.Abs(FirstArr[i] - SecondArr[i]));
             }
-            var avg = allDifferneces.Average();
 
             return allDifferneces.getStandardDeviation(); 
         }
@@ -504,7 +503,6 @@ namespace Dimethyl_Quantification
         public static double getPearsonCorrelation(List<double> FirstArr, List<double> SecondArr)
         {
             int n = FirstArr.Count;
-            double sim = 0.0;
             double avgx,avgy,xy_sum,xx_sum,yy_sum,total;
             
             total = xy_sum = avgx = avgy = xx_sum = yy_sum =0.0;
@@ -654,8 +652,7 @@ namespace Dimethyl_Quantification
 
         public static double get_I0_asymp_d2ome(float bwe,float I0_0,float NEH)
         {
-            double I0_asympe =  (double)I0_0*Math.Pow(1.0 - bwe / 0.99984426, NEH);
-            return I0_asympe;
+            return I0_0*Math.Pow(1.0 - bwe / 0.99984426, NEH);
             
         }
 

@@ -119,8 +119,8 @@ namespace Dimethyl_Quantification
         {
             int i, j, iMaxPeakIndex = 0;
 
-            double moverZ_M0, moverZ_M1, moverZ_M2, moverZ_M3, moverZ_M4, moverZ_M5, moverZ_M_precursor_peak, Mz, Max_Mz_M0, Max_Mz_M1, Max_Mz_M2, Max_Mz_M3, Max_Mz_M4, Max_Mz_M5;
-            float Sum_M0 = 0, Sum_M1 = 0, Sum_M2 = 0, Sum_M3 = 0, Sum_M4 = 0, Sum_M5 = 0, Intensity_M0, Intensity_M1, Intensity_M2, Intensity_M3, Intensity_M4, Intensity_M5, theMax;
+            double moverZ_M0, moverZ_M1, moverZ_M2, moverZ_M3, moverZ_M4, moverZ_M5, moverZ_M_precursor_peak, Max_Mz_M0, Max_Mz_M1, Max_Mz_M2, Max_Mz_M3, Max_Mz_M4, Max_Mz_M5;
+            float Sum_M0 = 0, Sum_M1 = 0, Sum_M2 = 0, Sum_M3 = 0, Sum_M4 = 0, Sum_M5 = 0, Intensity_M0, Intensity_M1, Intensity_M2, Intensity_M3, Intensity_M4, Intensity_M5;
             double mz_Filter;
             IsotopeProfile isotopeProfile = new IsotopeProfile();
             List<IsotopeProfile> ElutionProfile = new List<IsotopeProfile>();
@@ -130,7 +130,6 @@ namespace Dimethyl_Quantification
             // of the scan RetTime. For example, 600 s and 660 s become 10 and 11 min.
             float fStartElutionTimeWindow = peptide.fStartElution / (float)60.0;
             float fEndElutionTimeWindow = peptide.fEndElution / (float)60.0;
-            var dRetTime = peptide.dRetTime;
             // Sums the theoretical isotope fractions until they pass 0.99. This reuses Sum_M0, so
             // it is reset for each call, not per scan.
             for (i = 0; i < peptide.fTheoreticIsotopes.Length; i++)
@@ -138,7 +137,6 @@ namespace Dimethyl_Quantification
                 Sum_M0 += peptide.fTheoreticIsotopes[i];
                 if ((double)Sum_M0 > 0.99) break;
             }
-            float halfValue = fElutionTimeWindow;
             float theretTimeMax, theretTimeMin;
             // The wider the known window, the less padding it gets. A span over 2 min gets only
             // 0.1 min before the start and nothing after the end. A span over 1 min gets half of
@@ -152,13 +150,13 @@ namespace Dimethyl_Quantification
             }
             else if (fEndElutionTimeWindow - fStartElutionTimeWindow > 1)
             {
-                theretTimeMax = fEndElutionTimeWindow + halfValue / (float)2.0;
-                theretTimeMin = fStartElutionTimeWindow - halfValue / (float)2.0;
+                theretTimeMax = fEndElutionTimeWindow + fElutionTimeWindow / (float)2.0;
+                theretTimeMin = fStartElutionTimeWindow - fElutionTimeWindow / (float)2.0;
             }
             else
             {
-                theretTimeMax = fEndElutionTimeWindow + halfValue;
-                theretTimeMin = fStartElutionTimeWindow - halfValue;
+                theretTimeMax = fEndElutionTimeWindow + fElutionTimeWindow;
+                theretTimeMin = fStartElutionTimeWindow - fElutionTimeWindow;
             }
             double Mass = peptide.SeqMass;
             byte nCharge = peptide.nCharge;
@@ -201,7 +199,6 @@ namespace Dimethyl_Quantification
                 {
                     // Per-scan state is reset so one scan's best match never carries into the
                     // next.
-                    Mz = 0;
                     Max_Mz_M5 = 0;
                     Max_Mz_M4 = 0;
                     Max_Mz_M3 = 0;
@@ -302,8 +299,8 @@ namespace Dimethyl_Quantification
                             }
 
                             //look for peak within plus or minus one third and two thirds for labeled peptide
-                            double Intensity3M0, Intensity3M1, Intensity3M2, Intensity3M3, Intensity3M4, Intensity3M5;
-                            Intensity3M5 = Intensity3M4 = Intensity3M3 = Intensity3M2 = Intensity3M1 = Intensity3M0 = 0;
+                            double Intensity3M0, Intensity3M1, Intensity3M2, Intensity3M3, Intensity3M4;
+                            Intensity3M4 = Intensity3M3 = Intensity3M2 = Intensity3M1 = Intensity3M0 = 0;
                             // Walks backward from the chosen M0 point to find peaks at 1/3, 1/2,
                             // 2/3, 1 and 1/4 of a spacing below M0. A peak there points to another
                             // ion overlapping M0.
@@ -358,7 +355,6 @@ namespace Dimethyl_Quantification
                             // strictly the largest and above 0. Ties at the top leave it 0.
                             isotopeProfile.Intensity_Preceeding_Peak = 0;
 
-                            theMax = 0;
                             if (Intensity3M0 > 0 && Intensity3M0 > Intensity3M1 && Intensity3M0 > Intensity3M2 && Intensity3M0 > Intensity3M3 && Intensity3M0 > Intensity3M4)
                             {
                                 isotopeProfile.Intensity_Preceeding_Peak = (float)Intensity3M0;
@@ -405,8 +401,8 @@ namespace Dimethyl_Quantification
         {
             int i, j, iMaxPeakIndex = 0;
 
-            double moverZ_M0, moverZ_M1, moverZ_M2, moverZ_M3, moverZ_M4, moverZ_M5, moverZ_M_precursor_peak, Mz, Max_Mz_M0, Max_Mz_M1, Max_Mz_M2, Max_Mz_M3, Max_Mz_M4, Max_Mz_M5;
-            float Sum_M0 = 0, Sum_M1 = 0, Sum_M2 = 0, Sum_M3 = 0, Sum_M4 = 0, Sum_M5 = 0, Intensity_M0, Intensity_M1, Intensity_M2, Intensity_M3, Intensity_M4, Intensity_M5, theMax;
+            double moverZ_M0, moverZ_M1, moverZ_M2, moverZ_M3, moverZ_M4, moverZ_M5, moverZ_M_precursor_peak, Max_Mz_M0, Max_Mz_M1, Max_Mz_M2, Max_Mz_M3, Max_Mz_M4, Max_Mz_M5;
+            float Sum_M0 = 0, Sum_M1 = 0, Sum_M2 = 0, Sum_M3 = 0, Sum_M4 = 0, Sum_M5 = 0, Intensity_M0, Intensity_M1, Intensity_M2, Intensity_M3, Intensity_M4, Intensity_M5;
             double mz_Filter;
             IsotopeProfile isotopeProfile = new IsotopeProfile();
             List<IsotopeProfile> ElutionProfile = new List<IsotopeProfile>();
@@ -416,13 +412,11 @@ namespace Dimethyl_Quantification
             // getIsotopeProfiles.
             float fStartElutionTimeWindow = peptide.fStartElution / (float)60.0;
             float fEndElutionTimeWindow = peptide.fEndElution / (float)60.0;
-            var dRetTime = peptide.dRetTime;
             for (i = 0; i < peptide.fTheoreticIsotopes.Length; i++)
             {
                 Sum_M0 += peptide.fTheoreticIsotopes[i];
                 if ((double)Sum_M0 > 0.99) break;
             }
-            float halfValue = fElutionTimeWindow;
             float theretTimeMax, theretTimeMin;
             // Same three-tier padding as getIsotopeProfiles. The two methods must stay in step, or
             // labelled and unlabelled searches will cover different scan ranges.
@@ -433,13 +427,13 @@ namespace Dimethyl_Quantification
             }
             else if (fEndElutionTimeWindow - fStartElutionTimeWindow > 1)
             {
-                theretTimeMax = fEndElutionTimeWindow + halfValue / (float)2.0;
-                theretTimeMin = fStartElutionTimeWindow - halfValue / (float)2.0;
+                theretTimeMax = fEndElutionTimeWindow + fElutionTimeWindow / (float)2.0;
+                theretTimeMin = fStartElutionTimeWindow - fElutionTimeWindow / (float)2.0;
             }
             else
             {
-                theretTimeMax = fEndElutionTimeWindow + halfValue;
-                theretTimeMin = fStartElutionTimeWindow - halfValue;
+                theretTimeMax = fEndElutionTimeWindow + fElutionTimeWindow;
+                theretTimeMin = fStartElutionTimeWindow - fElutionTimeWindow;
             }
             double Mass = peptide.SeqMass;
             byte nCharge = peptide.nCharge;
@@ -466,7 +460,6 @@ namespace Dimethyl_Quantification
 
                 if (mzml.FullScanChromatogram[i].RetTime >= theretTimeMin && mzml.FullScanChromatogram[i].RetTime <= theretTimeMax)
                 {
-                    Mz = 0;
                     Max_Mz_M5 = 0;
                     Max_Mz_M4 = 0;
                     Max_Mz_M3 = 0;
@@ -557,8 +550,8 @@ namespace Dimethyl_Quantification
                             }
 
                             //look for peak within plus or minus one third and two thirds for labeled peptide
-                            double Intensity3M0, Intensity3M1, Intensity3M2, Intensity3M3, Intensity3M4, Intensity3M5;
-                            Intensity3M5 = Intensity3M4 = Intensity3M3 = Intensity3M2 = Intensity3M1 = Intensity3M0 = 0;
+                            double Intensity3M0, Intensity3M1, Intensity3M2, Intensity3M3, Intensity3M4;
+                            Intensity3M4 = Intensity3M3 = Intensity3M2 = Intensity3M1 = Intensity3M0 = 0;
                             int extented_ms1_window_index = iMaxPeakIndex;
 
                             for (; extented_ms1_window_index >= 0; extented_ms1_window_index--)
@@ -602,7 +595,6 @@ namespace Dimethyl_Quantification
                             isotopeProfile.M5_Mover_Z = Max_Mz_M5;
                             isotopeProfile.Intensity_Preceeding_Peak = 0;
 
-                            theMax = 0;
                             if (Intensity3M0 > 0 && Intensity3M0 > Intensity3M1 && Intensity3M0 > Intensity3M2 && Intensity3M0 > Intensity3M3 && Intensity3M0 > Intensity3M4)
                             {
                                 isotopeProfile.Intensity_Preceeding_Peak = (float)Intensity3M0;
@@ -700,13 +692,12 @@ namespace Dimethyl_Quantification
             float fThresholdOfInitializationNT2LZ = (float)0.15;       //degrasse all elution profiles to 15% 
             int find;
             int i = 0;
-            float StartTime, EndTime, fZtTempVolume, fCurVolume, fMaxVolume;
+            float StartTime, EndTime, fZtTempVolume, fMaxVolume;
             // If a walk never drops below the cutoff, the window falls back to the first and last
             // retention times in the list.
             StartTime = Elution_Profile[0].RetTime;
             EndTime = (float)Elution_Profile[Elution_Profile.Count - 1].RetTime;
 
-            fCurVolume = 0;
             // Weighted three-point smoothing, (previous + 3 × current + 2 × next) / 6. For
             // example, 10, 20, 30 gives (10 + 60 + 60) / 6 ≈ 21.7. At either end of the list the
             // raw value is used, because no neighbour exists.
@@ -775,7 +766,7 @@ namespace Dimethyl_Quantification
         {
             //based on Level-fitting area
             int i, j;
-            double mass_M0_potion = 0, mass_M1_potion = 0, mass_M2_potion = 0, mass_M3_potion = 0, mass_M4_potion = 0, mass_M5_potion = 0, Intensity_M0 = 0, int_M0 = 0, int_M1 = 0, int_M2 = 0, int_M3 = 0, int_M4 = 0, int_M5 = 0, notFilterMass, pk3M0, pk3M1, pk3M2, pk3M3, pk3M4, pk3M5, sum;
+            double int_M0 = 0, int_M1 = 0, int_M2 = 0, int_M3 = 0, int_M4 = 0, int_M5 = 0, notFilterMass;
             double theTempM0, theTempM1, theTempM2, theTempM3, theTempM4, theTempM5;
             float theIntM0, theIntM1, theIntM2, theIntM3, theIntM4, theIntM5;
             bool ratioError = false;
@@ -990,9 +981,8 @@ namespace Dimethyl_Quantification
         private int integratepeak(PeptideHolder peptide, float fStartTime, float fEndTime, float[] fLabeledIsotopes, float expTime, List<IsotopeProfile> Elution_Profile)
         {
             //based on Level-fitting area
-            int i, j;
-            double mass_M0_potion = 0, mass_M1_potion = 0, mass_M2_potion = 0, mass_M3_potion = 0, mass_M4_potion = 0, mass_M5_potion = 0, Intensity_M0 = 0, int_M0 = 0, int_M1 = 0, int_M2 = 0, int_M3 = 0, int_M4 = 0, int_M5 = 0, notFilterMass, pk3M0, pk3M1, pk3M2, pk3M3, pk3M4, pk3M5, sum;
-            float theTempM0, theTempM1, theTempM2, theTempM3, theTempM4, theTempM5, theIntM0, theIntM1, theIntM2, theIntM3, theIntM4, theIntM5;
+            int i;
+            double int_M0 = 0, int_M1 = 0, int_M2 = 0, int_M3 = 0, int_M4 = 0, int_M5 = 0, notFilterMass;
             bool ratioError = false;
             double fIsotopeLabelingErrRate = (float)1.4;
             // The value matches that in the Labeling Constants file.
@@ -1000,21 +990,11 @@ namespace Dimethyl_Quantification
             // must be less than this value (which current is passed as
             // a constant).
 
-            byte nCharge = peptide.nCharge;
-            double Mass = peptide.SeqMass;
-            double moverZ_M1 = Mass + 1 * Constants.deltaC13 / nCharge;
-            double moverZ_M2 = Mass + 2 * Constants.deltaC13 / nCharge;
-            double moverZ_M3 = Mass + 3 * Constants.deltaC13 / nCharge;
-            double moverZ_M4 = Mass + 4 * Constants.deltaC13 / nCharge;
-            double moverZ_M5 = Mass + 5 * Constants.deltaC13 / nCharge;
-            double offset = 0.03;
             if (fStartTime < 0 || fEndTime < 0)
             {
                 return 0;
             }
 
-            double MassDifferenceINPPM = MassAccuracyPPM * Mass / 1000000;
-            double value = moverZ_M5 + 10 * MassDifferenceINPPM;
             for (i = 0; i < Elution_Profile.Count; i++)
             {
                 // A profile is summed only if it lies inside the time window, has a nonzero M0,
@@ -1140,8 +1120,7 @@ namespace Dimethyl_Quantification
 
 
 
-            double theRMSE = BasicFunctions.getRMSE(current_Exp_isotope_distribution.ToList(), theoretical_isotope_distribution.ToList());
-            return theRMSE;
+            return BasicFunctions.getRMSE(current_Exp_isotope_distribution.ToList(), theoretical_isotope_distribution.ToList());
         }
         /// <summary>
         /// Pairs each scan of the labelled profile with the same scan number in the partner
@@ -1567,10 +1546,6 @@ namespace Dimethyl_Quantification
             var unlabled_isotopeProfiles = getIsotopeProfiles_withFilter(peptide, allExperiments.ExperimentsList[experimentIndex].fExperimentTime);
 
             if (unlabled_isotopeProfiles.Count == 0) { return; }
-            foreach (var dasa in unlabled_isotopeProfiles)
-            {
-                var zz = Math.Abs((dasa.Intensity_M0 / (dasa.Intensity_M0 + dasa.Intensity_M1 + dasa.Intensity_M2 + dasa.Intensity_M3)) - peptide.fTheoreticIsotopes[0]) / peptide.fTheoreticIsotopes[0];
-            }
             int iMaxPeakIndex = getTheMostAbundantPeak(unlabled_isotopeProfiles);
             var elution_Start_End = getStartAndElutionTime(unlabled_isotopeProfiles, iMaxPeakIndex);
             // Start and end times come back in minutes and are stored in seconds, which the next

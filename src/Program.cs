@@ -763,9 +763,8 @@ namespace Dimethyl_Quantification
         /// dModMasses do not reach the other holder built from the same entry. Each holder starts
         /// as passed.
         /// </summary>
-        public static PeptideHolder getPeptideHolder(PeptideEntry _peptideEntry)
+        public static PeptideHolder getPeptideHolder(PeptideEntry peptideEntry)
         {
-            PeptideEntry peptideEntry = _peptideEntry;
             PeptideHolder peptideHolder = new PeptideHolder();
 
             peptideHolder.dIonscore = peptideEntry.dIonscore;

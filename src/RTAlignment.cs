@@ -107,7 +107,7 @@ namespace Dimethyl_Quantification
             int proteinConsistency = parameters.ProteinConsistency;
             int peptideConsistency = parameters.PeptideConsistency;
 
-            var rr = RTAlignment_correlation_optimized_warping(mzmlFileList, experimentTime);
+            RTAlignment_correlation_optimized_warping(mzmlFileList, experimentTime);
             foreach (var prot in proteinsIndex.Keys)
             {
                 ProteinDetailInfo p = proteinsIndex[prot];
@@ -115,7 +115,6 @@ namespace Dimethyl_Quantification
                 {
                     foreach (var pep in p.peptides)
                     {
-                        List<PeptideExperimentalRIA> temp = new List<PeptideExperimentalRIA>();
                         PeptideDetailInfo peptide = peptidesIndex[pep];
                         if (peptide.passedConsistency(peptideConsistency))
                         {
@@ -149,7 +148,6 @@ namespace Dimethyl_Quantification
                 {
                     foreach (var pep in p.peptides)
                     {
-                        List<PeptideExperimentalRIA> temp = new List<PeptideExperimentalRIA>();
                         PeptideDetailInfo peptide = peptidesIndex[pep];
                         if (peptide.passedConsistency(parameters.PeptideConsistency))
                         {

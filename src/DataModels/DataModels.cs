@@ -122,11 +122,4 @@ namespace DataModels
             return nonZeroScoreIdentificationFiles.Distinct().Count() >= nFiles;
         }
     }
-
-    /// <summary>
-    /// A peptide's relative isotope abundance in one experiment.
-    /// </summary>
-    public class PeptideExperimentalRIA
-    {
-    }
 }
