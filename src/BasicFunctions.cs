@@ -130,12 +130,12 @@ namespace Dimethyl_Quantification
 
             // C is upper-triangular: row k is the normalized theoretical envelope shifted right by
             // k, and the tail past index 5 is cut off.
-            C[0, 0] = (double)peptide.fTheoreticIsotopes[0] / (double)TotalTheoretic;
-            C[0, 1] = (double)peptide.fTheoreticIsotopes[1] / (double)TotalTheoretic;
-            C[0, 2] = (double)peptide.fTheoreticIsotopes[2] / (double)TotalTheoretic;
-            C[0, 3] = (double)peptide.fTheoreticIsotopes[3] / (double)TotalTheoretic;
-            C[0, 4] = (double)peptide.fTheoreticIsotopes[4] / (double)TotalTheoretic;
-            C[0, 5] = (double)peptide.fTheoreticIsotopes[5] / (double)TotalTheoretic;
+            C[0, 0] = (double)peptide.fTheoreticIsotopes[0] / TotalTheoretic;
+            C[0, 1] = (double)peptide.fTheoreticIsotopes[1] / TotalTheoretic;
+            C[0, 2] = (double)peptide.fTheoreticIsotopes[2] / TotalTheoretic;
+            C[0, 3] = (double)peptide.fTheoreticIsotopes[3] / TotalTheoretic;
+            C[0, 4] = (double)peptide.fTheoreticIsotopes[4] / TotalTheoretic;
+            C[0, 5] = (double)peptide.fTheoreticIsotopes[5] / TotalTheoretic;
             C[1, 0] = 0;
             C[1, 1] = C[0, 0];
             C[1, 2] = C[0, 1];
@@ -289,7 +289,7 @@ namespace Dimethyl_Quantification
         public static double getPeptideMass(DataModels.PeptideHolder peptide, bool excludeDimethylLabelingChannelMass = true)
         {
             PeptideMassAndFragments.Peptide pep = new PeptideMassAndFragments.Peptide();
-            pep.Compute_Peptide_Sequence_mass(peptide.Peptide, (ushort)peptide.nCharge);
+            pep.Compute_Peptide_Sequence_mass(peptide.Peptide, peptide.nCharge);
 
             if (!excludeDimethylLabelingChannelMass)
                 return pep.d_mz;
@@ -430,7 +430,7 @@ namespace Dimethyl_Quantification
             int size = sortedPNumbers.Length;
             // For an even count, the median is the mean of the two middle values.
             int mid = size / 2;
-            return (size % 2 != 0) ? (double)sortedPNumbers[mid] : ((double)sortedPNumbers[mid] + (double)sortedPNumbers[mid - 1]) / 2;
+            return (size % 2 != 0) ? sortedPNumbers[mid] : (sortedPNumbers[mid] + sortedPNumbers[mid - 1]) / 2;
         }
 
         /// <summary>
@@ -510,7 +510,7 @@ namespace Dimethyl_Quantification
             for (int i = 0; i < n; i++)
             {
                 
-                    if (!double.IsNaN((double)FirstArr[i]))
+                    if (!double.IsNaN(FirstArr[i]))
                     {
                         avgx += FirstArr[i];
                         avgy += SecondArr[i];
@@ -519,17 +519,17 @@ namespace Dimethyl_Quantification
                 
             }
 
-            avgx/=(float)total;
-            avgy/=(float)total;
+            avgx/=total;
+            avgy/=total;
 
             xx_sum=yy_sum=0.0;
             for (int i = 0; i < n; i++)
             {   
-                if (!double.IsNaN((double)FirstArr[i]))
+                if (!double.IsNaN(FirstArr[i]))
 	            {
-                    xx_sum += (avgx - FirstArr[i]) * (avgx - (double)FirstArr[i]);
-                    yy_sum += (avgy - SecondArr[i]) * (avgy - (double)SecondArr[i]);
-                    xy_sum += (avgx - FirstArr[i]) * (avgy - (double)SecondArr[i]);
+                    xx_sum += (avgx - FirstArr[i]) * (avgx - FirstArr[i]);
+                    yy_sum += (avgy - SecondArr[i]) * (avgy - SecondArr[i]);
+                    xy_sum += (avgx - FirstArr[i]) * (avgy - SecondArr[i]);
                 }
             }
 
@@ -545,7 +545,7 @@ namespace Dimethyl_Quantification
             double sum = 0;
             for (int i = 0; i < estimated_points.Count(); i++)
             {
-                if (!double.IsNaN((double) estimated_points[i]))
+                if (!double.IsNaN(estimated_points[i]))
                     sum += Math.Pow(estimated_points[i] - theoretical_points[i], 2);
             }
             return Math.Sqrt(sum / estimated_points.Count(x => !double.IsNaN(x)));
@@ -667,19 +667,19 @@ namespace Dimethyl_Quantification
             {
                 double sigma = 0;
                 double allvariances = 0;
-                double asymtotemean = (double)((M0 / 100) * Math.Pow((1 - bwe / 0.99984426), Exchangeable_Hydrogens));
-                double experimental_mean = (double)experimental_points.Where(x => !double.IsNaN(x)).Average(x => x);
+                double asymtotemean = (M0 / 100) * Math.Pow((1 - bwe / 0.99984426), Exchangeable_Hydrogens);
+                double experimental_mean = experimental_points.Where(x => !double.IsNaN(x)).Average(x => x);
                 for (int i = 0; i < experimental_points.Count(); i++)
                 {
-                    if (!double.IsNaN((double)experimental_points[i]))
+                    if (!double.IsNaN(experimental_points[i]))
                     {
                         double fitted_point = theoretical_points[i];
                         sigma += Math.Pow(experimental_points[i] - fitted_point, 2);
-                        allvariances += Math.Pow((double)experimentTime[i], 2) * Math.Pow(fitted_point - asymtotemean, 2);
+                        allvariances += Math.Pow(experimentTime[i], 2) * Math.Pow(fitted_point - asymtotemean, 2);
                     }
                 }
                 // If the denominator sum is zero, the result is NaN rather than infinity.
-                return Math.Sqrt((allvariances == 0 ? double.NaN : sigma / ((double)experimental_points.Count(x => !double.IsNaN(x)) - 1) / allvariances));
+                return Math.Sqrt((allvariances == 0 ? double.NaN : sigma / (experimental_points.Count(x => !double.IsNaN(x)) - 1) / allvariances));
             }
             catch (Exception)
             {
@@ -694,7 +694,7 @@ namespace Dimethyl_Quantification
         /// </summary>
         public static double getHarmonicMean(List<double> values)
         {
-            return (double)values.Count() / values.Select(x => 1.0 / (double)x).Sum();
+            return values.Count() / values.Select(x => 1.0 / x).Sum();
         }
 
         /// <summary>
@@ -705,14 +705,14 @@ namespace Dimethyl_Quantification
         {
             double critical = find_critical(N - 2, alpha);
             double foo = Math.Pow(critical, 2);
-            return (double)(N - 1) / Math.Sqrt(N) * Math.Sqrt(foo / (N - 2 + foo));
+            return (N - 1) / Math.Sqrt(N) * Math.Sqrt(foo / (N - 2 + foo));
         }
 
         public static double t_distribution(int nu, double x)
         {
             // The Student t density, using 3.14 as an approximation of pi, so results differ
             // slightly from the exact density.
-            return Math.Exp(SpecialFunctions.GammaLn((nu + 1) / 2.0) - (SpecialFunctions.GammaLn(nu / 2.0))) * (Math.Pow((1 + x * x / nu), (double)(-((double)nu + 1)) / 2.0)) / Math.Sqrt((3.14 * nu));
+            return Math.Exp(SpecialFunctions.GammaLn((nu + 1) / 2.0) - (SpecialFunctions.GammaLn(nu / 2.0))) * (Math.Pow((1 + x * x / nu), -(nu + 1) / 2.0)) / Math.Sqrt((3.14 * nu));
         }
 
         /// <summary>
@@ -727,7 +727,7 @@ namespace Dimethyl_Quantification
             double sum = 0;
             while (sum < target)
             {
-                sum += (double)2 * t_distribution(nu, res) * h;
+                sum += 2 * t_distribution(nu, res) * h;
                 res += h;
             }
 
@@ -814,9 +814,9 @@ namespace Dimethyl_Quantification
                         {
                             // shrinkFactor is computed but never applied afterwards.
                             shrinkFactor = shrinkFactor -0.1*shrinkFactor;
-                            theoripoints_new = experimentaltime.Select(x => BasicFunctions.get_I0_t((float)x, rateconstant, szNEH,final_BWE)).ToList();
+                            theoripoints_new = experimentaltime.Select(x => BasicFunctions.get_I0_t(x, rateconstant, szNEH,final_BWE)).ToList();
                             sigma = (float)BasicFunctions.sigma(experimentalValue,
-                                    theoripoints_new, fractionSeqSpecificIsotopes, szNEH, final_BWE, experimentaltime.Select(x => (float)x).ToList());
+                                    theoripoints_new, fractionSeqSpecificIsotopes, szNEH, final_BWE, experimentaltime);
 
                             lowerbound = (float)(rateconstant + sigma * tDistributionCaller.invcdf_T(0.025, NDP - 1));
                             upperbound = (float)(rateconstant + sigma * tDistributionCaller.invcdf_T(0.975, NDP - 1));
@@ -834,7 +834,7 @@ namespace Dimethyl_Quantification
                                     break;
                             }
 
-                            List<double> theoripoints = experimentaltime.Select(x => BasicFunctions.get_I0_t((float)x, rateconstant, szNEH,final_BWE)).ToList();
+                            List<double> theoripoints = experimentaltime.Select(x => BasicFunctions.get_I0_t(x, rateconstant, szNEH,final_BWE)).ToList();
                         
                             for (int i = 0; i < theoripoints.Count(); i++)
                             {
@@ -847,7 +847,7 @@ namespace Dimethyl_Quantification
                             }
 
                             sigma = (float)BasicFunctions.sigma(experimentalValue,
-                                    theoripoints_new, fractionSeqSpecificIsotopes, szNEH, final_BWE, experimentaltime.Select(x => (float)x).ToList());
+                                    theoripoints_new, fractionSeqSpecificIsotopes, szNEH, final_BWE, experimentaltime);
 
                             lowerbound = (float)(rateconstant + sigma * tDistributionCaller.invcdf_T(0.025, NDP - 1));
                             upperbound = (float)(rateconstant + sigma * tDistributionCaller.invcdf_T(0.975, NDP - 1));
@@ -866,7 +866,7 @@ namespace Dimethyl_Quantification
                         }
 
 
-                        List<double> theoripoints = experimentaltime.Select(x => BasicFunctions.get_I0_t((float)x, rateconstant, szNEH,final_BWE)).ToList();
+                        List<double> theoripoints = experimentaltime.Select(x => BasicFunctions.get_I0_t(x, rateconstant, szNEH,final_BWE)).ToList();
                         for (int i = 0; i < theoripoints.Count(); i++)
                         {
                             if (i == index)
@@ -878,7 +878,7 @@ namespace Dimethyl_Quantification
                         }
 
                         sigma = (float)BasicFunctions.sigma(experimentalValue,theoripoints_new, fractionSeqSpecificIsotopes, szNEH, 
-                            final_BWE,experimentaltime.Select(x => (float)x).ToList());
+                            final_BWE,experimentaltime);
 
                         lowerbound = (float)(rateconstant + sigma * tDistributionCaller.invcdf_T(0.025, NDP - 1));
                         upperbound = (float)(rateconstant + sigma * tDistributionCaller.invcdf_T(0.975, NDP - 1));

@@ -128,14 +128,14 @@ namespace Dimethyl_Quantification
             mz_Filter = 1000;
             // fStartElution and fEndElution are in seconds. Dividing by 60 gives minutes, the unit
             // of the scan RetTime. For example, 600 s and 660 s become 10 and 11 min.
-            float fStartElutionTimeWindow = peptide.fStartElution / (float)60.0;
-            float fEndElutionTimeWindow = peptide.fEndElution / (float)60.0;
+            float fStartElutionTimeWindow = peptide.fStartElution / 60.0f;
+            float fEndElutionTimeWindow = peptide.fEndElution / 60.0f;
             // Sums the theoretical isotope fractions until they pass 0.99. This reuses Sum_M0, so
             // it is reset for each call, not per scan.
             for (i = 0; i < peptide.fTheoreticIsotopes.Length; i++)
             {
                 Sum_M0 += peptide.fTheoreticIsotopes[i];
-                if ((double)Sum_M0 > 0.99) break;
+                if (Sum_M0 > 0.99) break;
             }
             float theretTimeMax, theretTimeMin;
             // The wider the known window, the less padding it gets. A span over 2 min gets only
@@ -146,12 +146,12 @@ namespace Dimethyl_Quantification
             if (fEndElutionTimeWindow - fStartElutionTimeWindow > 2)
             {
                 theretTimeMax = fEndElutionTimeWindow;
-                theretTimeMin = fStartElutionTimeWindow - (float)0.1;
+                theretTimeMin = fStartElutionTimeWindow - 0.1f;
             }
             else if (fEndElutionTimeWindow - fStartElutionTimeWindow > 1)
             {
-                theretTimeMax = fEndElutionTimeWindow + fElutionTimeWindow / (float)2.0;
-                theretTimeMin = fStartElutionTimeWindow - fElutionTimeWindow / (float)2.0;
+                theretTimeMax = fEndElutionTimeWindow + fElutionTimeWindow / 2.0f;
+                theretTimeMin = fStartElutionTimeWindow - fElutionTimeWindow / 2.0f;
             }
             else
             {
@@ -282,8 +282,8 @@ namespace Dimethyl_Quantification
                             // Rejects the scan if M0 is near zero, M1 is under 5% of M0, or M2 is
                             // under 1% of M0. A rejected scan adds no profile and keeps bQuantify
                             // false.
-                            if (Intensity_M0 < 0.0001 || Intensity_M1 < (float)0.05 * Intensity_M0
-                                || Intensity_M2 < (float)0.01 * Intensity_M0)
+                            if (Intensity_M0 < 0.0001 || Intensity_M1 < 0.05f * Intensity_M0
+                                || Intensity_M2 < 0.01f * Intensity_M0)
                             {
                                 break;
                             }
@@ -410,12 +410,12 @@ namespace Dimethyl_Quantification
             mz_Filter = 1000;
             // Seconds are converted to minutes to match the scan RetTime, as in
             // getIsotopeProfiles.
-            float fStartElutionTimeWindow = peptide.fStartElution / (float)60.0;
-            float fEndElutionTimeWindow = peptide.fEndElution / (float)60.0;
+            float fStartElutionTimeWindow = peptide.fStartElution / 60.0f;
+            float fEndElutionTimeWindow = peptide.fEndElution / 60.0f;
             for (i = 0; i < peptide.fTheoreticIsotopes.Length; i++)
             {
                 Sum_M0 += peptide.fTheoreticIsotopes[i];
-                if ((double)Sum_M0 > 0.99) break;
+                if (Sum_M0 > 0.99) break;
             }
             float theretTimeMax, theretTimeMin;
             // Same three-tier padding as getIsotopeProfiles. The two methods must stay in step, or
@@ -423,12 +423,12 @@ namespace Dimethyl_Quantification
             if (fEndElutionTimeWindow - fStartElutionTimeWindow > 2)
             {
                 theretTimeMax = fEndElutionTimeWindow;
-                theretTimeMin = fStartElutionTimeWindow - (float)0.1;
+                theretTimeMin = fStartElutionTimeWindow - 0.1f;
             }
             else if (fEndElutionTimeWindow - fStartElutionTimeWindow > 1)
             {
-                theretTimeMax = fEndElutionTimeWindow + fElutionTimeWindow / (float)2.0;
-                theretTimeMin = fStartElutionTimeWindow - fElutionTimeWindow / (float)2.0;
+                theretTimeMax = fEndElutionTimeWindow + fElutionTimeWindow / 2.0f;
+                theretTimeMin = fStartElutionTimeWindow - fElutionTimeWindow / 2.0f;
             }
             else
             {
@@ -534,8 +534,8 @@ namespace Dimethyl_Quantification
                             // The same minimum-intensity gates as getIsotopeProfiles. Intensity_M0
                             // is at least 0.0001 after this check, so dividing by it below cannot
                             // divide by zero.
-                            if (Intensity_M0 < 0.0001 || Intensity_M1 < (float)0.05 * Intensity_M0
-                                || Intensity_M2 < (float)0.01 * Intensity_M0)
+                            if (Intensity_M0 < 0.0001 || Intensity_M1 < 0.05f * Intensity_M0
+                                || Intensity_M2 < 0.01f * Intensity_M0)
                             {
                                 break;
                             }
@@ -624,7 +624,7 @@ namespace Dimethyl_Quantification
                             // rejected.
                             if (expTime == 0)
                             {
-                                float Sum_M5M0 = (float)(isotopeProfile.Intensity_M0 + isotopeProfile.Intensity_M1 + isotopeProfile.Intensity_M2 + isotopeProfile.Intensity_M3);
+                                float Sum_M5M0 = isotopeProfile.Intensity_M0 + isotopeProfile.Intensity_M1 + isotopeProfile.Intensity_M2 + isotopeProfile.Intensity_M3;
                                 if (Sum_M5M0 > 0 && isotopeProfile.Intensity_Preceeding_Peak / isotopeProfile.Intensity_M0 < 0.5 && Math.Abs((isotopeProfile.Intensity_M0 / Sum_M5M0) - peptide.fTheoreticIsotopes[0]) / peptide.fTheoreticIsotopes[0] <= 0.1)
                                 {
                                     // When expTime is 0, M4 and M5 are not used, so they are
@@ -689,14 +689,14 @@ namespace Dimethyl_Quantification
         {
             // The cutoff starts at 15% of the apex. It rises by 0.01 on each pass until the window
             // is at most 1 minute wide or 200 passes have run.
-            float fThresholdOfInitializationNT2LZ = (float)0.15;       //degrasse all elution profiles to 15% 
+            float fThresholdOfInitializationNT2LZ = 0.15f;       //degrasse all elution profiles to 15% 
             int find;
             int i = 0;
             float StartTime, EndTime, fZtTempVolume, fMaxVolume;
             // If a walk never drops below the cutoff, the window falls back to the first and last
             // retention times in the list.
             StartTime = Elution_Profile[0].RetTime;
-            EndTime = (float)Elution_Profile[Elution_Profile.Count - 1].RetTime;
+            EndTime = Elution_Profile[Elution_Profile.Count - 1].RetTime;
 
             // Weighted three-point smoothing, (previous + 3 × current + 2 × next) / 6. For
             // example, 10, 20, 30 gives (10 + 60 + 60) / 6 ≈ 21.7. At either end of the list the
@@ -737,7 +737,7 @@ namespace Dimethyl_Quantification
                 }
                 // Raising the cutoff makes both walks stop closer to the apex, so the window can
                 // only narrow or stay the same across passes.
-                fThresholdOfInitializationNT2LZ += (float)0.01;
+                fThresholdOfInitializationNT2LZ += 0.01f;
                 i++;
             } while (EndTime - StartTime > 1 && i < 200);
             if (StartTime > 0 && EndTime == -1 && Elution_Profile.Count > 0 && iMaxPeakMZ >= Elution_Profile.Count - 2)
@@ -772,7 +772,7 @@ namespace Dimethyl_Quantification
             bool ratioError = false;
             // 1.4 means an observed ratio may differ from the expected one by up to 40% before it
             // is corrected.
-            double fIsotopeLabelingErrRate = (float)1.4;
+            double fIsotopeLabelingErrRate = 1.4f;
             // The value matches that in the Labeling Constants file.
             // The percentage difference between theoretical and observed ratios
             // must be less than this value (which current is passed as
@@ -984,7 +984,7 @@ namespace Dimethyl_Quantification
             int i;
             double int_M0 = 0, int_M1 = 0, int_M2 = 0, int_M3 = 0, int_M4 = 0, int_M5 = 0, notFilterMass;
             bool ratioError = false;
-            double fIsotopeLabelingErrRate = (float)1.4;
+            double fIsotopeLabelingErrRate = 1.4f;
             // The value matches that in the Labeling Constants file.
             // The percentage difference between theoretical and observed ratios
             // must be less than this value (which current is passed as
@@ -1550,8 +1550,8 @@ namespace Dimethyl_Quantification
             var elution_Start_End = getStartAndElutionTime(unlabled_isotopeProfiles, iMaxPeakIndex);
             // Start and end times come back in minutes and are stored in seconds, which the next
             // profile search divides by 60 again.
-            peptide.fStartElution = elution_Start_End[0] * (float)60.0;
-            peptide.fEndElution = elution_Start_End[1] * (float)60.0;
+            peptide.fStartElution = elution_Start_End[0] * 60.0f;
+            peptide.fEndElution = elution_Start_End[1] * 60.0f;
             Console.WriteLine(string.Format("Quantification For {0}, charge {1}, Start_Elu {2}, End_Elu {3}, Scan_no. {4}, IonScore {5}", peptide.Peptide,
                 peptide.nCharge, elution_Start_End[0], elution_Start_End[1], peptide.nScan, peptide.dIonscore));
 
@@ -1606,8 +1606,8 @@ namespace Dimethyl_Quantification
             if (isotopeProfiles.Count == 0) { return; }
             int iMaxPeakIndex = getTheMostAbundantPeak(isotopeProfiles);
             var elution_Start_End = getStartAndElutionTime(isotopeProfiles, iMaxPeakIndex);
-            peptide.fStartElution = elution_Start_End[0] * (float)60.0;
-            peptide.fEndElution = elution_Start_End[1] * (float)60.0;
+            peptide.fStartElution = elution_Start_End[0] * 60.0f;
+            peptide.fEndElution = elution_Start_End[1] * 60.0f;
             Console.WriteLine(string.Format("Quantification For {0}, charge {1}, Start_Elu {2}, End_Elu {3}, Scan_no. {4}, IonScore {5}", peptide.Peptide,
                 peptide.nCharge, elution_Start_End[0], elution_Start_End[1], peptide.nScan, peptide.dIonscore));
 
@@ -1633,8 +1633,8 @@ namespace Dimethyl_Quantification
             int iMaxPeakIndex = getTheMostAbundantPeak(isotopeProfiles);
 
             var elution_Start_End = getStartAndElutionTime(isotopeProfiles, iMaxPeakIndex);
-            peptide.fStartElution = elution_Start_End[0] * (float)60.0;
-            peptide.fEndElution = elution_Start_End[1] * (float)60.0;
+            peptide.fStartElution = elution_Start_End[0] * 60.0f;
+            peptide.fEndElution = elution_Start_End[1] * 60.0f;
             Console.WriteLine(string.Format("Quantification For {0}, charge {1}, Start_Elu {2}, End_Elu {3}, Scan_no. {4}, IonScore {5}", peptide.Peptide,
                 peptide.nCharge, elution_Start_End[0], elution_Start_End[1], peptide.nScan, peptide.dIonscore));
             this.integratepeak(peptide, elution_Start_End[0], elution_Start_End[1], fLabeledIsotopes, expTime);

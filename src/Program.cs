@@ -120,7 +120,7 @@ namespace Dimethyl_Quantification
                 Console.WriteLine("\tDimethyl Quantification Failed!!!");
                 Console.WriteLine("\t_________________________________\n");
                 // Any failure ends with exit code -1, the same code as bad input.
-                Console.WriteLine(ex.Message + "," + ex.StackTrace.ToString());
+                Console.WriteLine(ex.Message + "," + ex.StackTrace);
                 return -1;
 
             }
@@ -322,7 +322,7 @@ namespace Dimethyl_Quantification
                         //get all the peptide with same index.
                         string uniquePeptideKey_1 = string.Format("{0}_{1}_{2}_{3}_{4}", currPeptide.Peptide, currPeptide.nCharge, Math.Truncate(currPeptide.SeqMass * 100000) * (1e-05),
                                                                                         string.Join("_", currPeptide.ModLocations),
-                                                                                        string.Join("_", currPeptide.dModMasses.Select(t => Math.Truncate((double)t * 1000))));
+                                                                                        string.Join("_", currPeptide.dModMasses.Select(t => Math.Truncate(t * 1000))));
 
 
 
@@ -335,7 +335,7 @@ namespace Dimethyl_Quantification
                             PeptideHolder currPeptide_withinLoop = allExperiments.ExperimentsList[i].ProteinsList[jj].Peptides[kk + m];
                             string uniquePeptideKey_2 = string.Format("{0}_{1}_{2}_{3}_{4}", currPeptide_withinLoop.Peptide, currPeptide_withinLoop.nCharge, Math.Truncate(currPeptide_withinLoop.SeqMass * 100000) * (1e-05),
                                                                                         string.Join("_", currPeptide_withinLoop.ModLocations),
-                                                                                        string.Join("_", currPeptide_withinLoop.dModMasses.Select(t => Math.Truncate((double)t * 1000))));
+                                                                                        string.Join("_", currPeptide_withinLoop.dModMasses.Select(t => Math.Truncate(t * 1000))));
 
 
 
@@ -847,7 +847,7 @@ namespace Dimethyl_Quantification
             double f3 = BasicFunctions.computeMassOfDimethylLabelingChannels(Constants.Dimethyl_labeling_Channel.Heavy) / labled.nCharge;
 
             Peptide p = new Peptide();
-            p.Compute_Peptide_Sequence_mass(unlabled.Peptide, (ushort)unlabled.nCharge);
+            p.Compute_Peptide_Sequence_mass(unlabled.Peptide, unlabled.nCharge);
             double fsm = p.d_mz;
             // Light match: only the labelled copy is raised by the intermediate-minus-light shift.
             // Intermediate or heavy match: only the unlabelled copy is lowered to the light mass.

@@ -208,7 +208,7 @@ namespace Dimethyl_Quantification
                                 if (p.identifiedExperimentsIndex.Contains(expIndex[i]))
                                 {
                                     int idx = p.identifiedExperimentsIndex.IndexOf(expIndex[i]);
-                                    int proteinIdx = (int)p.identifiedExperiments_protienIndex[idx];
+                                    int proteinIdx = p.identifiedExperiments_protienIndex[idx];
                                     allExperiments.ExperimentsList[expIndex[i]].ProteinsList[proteinIdx].Peptides.Add(sample_1);
 
                                     peptide.identifiedPeptidesIndex.Add(allExperiments.ExperimentsList[expIndex[i]].ProteinsList[proteinIdx].Peptides.Count() - 1);
@@ -219,7 +219,7 @@ namespace Dimethyl_Quantification
                                     // Otherwise copies the protein from its first identified
                                     // experiment into the missing one and records the new protein
                                     // position in both peptide and protein lists.
-                                    ProteinSet prot2 = BasicFunctions.copyProteinSet(allExperiments.ExperimentsList[p.identifiedExperimentsIndex[0]].ProteinsList[(int)p.identifiedExperiments_protienIndex[0]]);
+                                    ProteinSet prot2 = BasicFunctions.copyProteinSet(allExperiments.ExperimentsList[p.identifiedExperimentsIndex[0]].ProteinsList[p.identifiedExperiments_protienIndex[0]]);
                                     prot2.Peptides.Add(sample_1);
                                     allExperiments.ExperimentsList[expIndex[i]].ProteinsList.Add(prot2);
                                     peptide.identifiedProteinsIndex.Add(allExperiments.ExperimentsList[expIndex[i]].ProteinsList.Count() - 1);
@@ -233,7 +233,7 @@ namespace Dimethyl_Quantification
                                 if (p.identifiedExperimentsIndex.Contains(expIndex[i + 1]))
                                 {
                                     int idx = p.identifiedExperimentsIndex.IndexOf(expIndex[i + 1]);
-                                    int proteinIdx = (int)p.identifiedExperiments_protienIndex[idx];
+                                    int proteinIdx = p.identifiedExperiments_protienIndex[idx];
                                     allExperiments.ExperimentsList[expIndex[i + 1]].ProteinsList[proteinIdx].Peptides.Add(sample_2);
 
                                     peptide.identifiedPeptidesIndex.Add(allExperiments.ExperimentsList[expIndex[i + 1]].ProteinsList[proteinIdx].Peptides.Count() - 1);
@@ -241,7 +241,7 @@ namespace Dimethyl_Quantification
                                 }
                                 else
                                 {
-                                    ProteinSet prot2 = BasicFunctions.copyProteinSet(allExperiments.ExperimentsList[p.identifiedExperimentsIndex[0]].ProteinsList[(int)p.identifiedExperiments_protienIndex[0]]);
+                                    ProteinSet prot2 = BasicFunctions.copyProteinSet(allExperiments.ExperimentsList[p.identifiedExperimentsIndex[0]].ProteinsList[p.identifiedExperiments_protienIndex[0]]);
                                     prot2.Peptides.Add(sample_2);
                                     allExperiments.ExperimentsList[expIndex[i + 1]].ProteinsList.Add(prot2);
                                     peptide.identifiedProteinsIndex.Add(allExperiments.ExperimentsList[expIndex[i + 1]].ProteinsList.Count() - 1);

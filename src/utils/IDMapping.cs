@@ -634,8 +634,8 @@ namespace Dimethyl_Quantification.utils
 
                 // Retention times are in seconds and are converted to minutes before the fit is
                 // applied, then widened by 4 minutes on each side.
-                float start_rt = (float) PredictRT(psm.start_rt/60, slope_Intercept[0], slope_Intercept[1]) - window;
-                float end_rt = (float)PredictRT( psm.end_rt/60, slope_Intercept[0], slope_Intercept[1]) + window;
+                float start_rt = PredictRT(psm.start_rt/60, slope_Intercept[0], slope_Intercept[1]) - window;
+                float end_rt = PredictRT( psm.end_rt/60, slope_Intercept[0], slope_Intercept[1]) + window;
 
 
                 // The precursor m/z is built from the sequence m/z, plus other modifications over
