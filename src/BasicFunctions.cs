@@ -704,8 +704,8 @@ namespace Dimethyl_Quantification
         public static double Grubbs_critical(int N, double alpha)
         {
             double critical = find_critical(N - 2, alpha);
-            double foo = Math.Pow(critical, 2);
-            return (N - 1) / Math.Sqrt(N) * Math.Sqrt(foo / (N - 2 + foo));
+            double criticalSquared = Math.Pow(critical, 2);
+            return (N - 1) / Math.Sqrt(N) * Math.Sqrt(criticalSquared / (N - 2 + criticalSquared));
         }
 
         public static double t_distribution(int nu, double x)

@@ -689,7 +689,7 @@ namespace Dimethyl_Quantification
         {
             // The cutoff starts at 15% of the apex. It rises by 0.01 on each pass until the window
             // is at most 1 minute wide or 200 passes have run.
-            float fThresholdOfInitializationNT2LZ = 0.15f;       //degrasse all elution profiles to 15% 
+            float fThresholdOfInitialization = 0.15f;       //degrasse all elution profiles to 15% 
             int find;
             int i = 0;
             float StartTime, EndTime, fZtTempVolume, fMaxVolume;
@@ -716,7 +716,7 @@ namespace Dimethyl_Quantification
                         fZtTempVolume = (float)((Elution_Profile[find - 1].Intensity_M0 + 3 * Elution_Profile[find].Intensity_M0 + 2 * Elution_Profile[find + 1].Intensity_M0) / 6.0);
                     else
                         fZtTempVolume = Elution_Profile[find].Intensity_M0;
-                    if (fZtTempVolume < fThresholdOfInitializationNT2LZ * fMaxVolume)
+                    if (fZtTempVolume < fThresholdOfInitialization * fMaxVolume)
                     {
                         StartTime = Elution_Profile[find].RetTime;
                         break;
@@ -728,7 +728,7 @@ namespace Dimethyl_Quantification
                 while (find < Elution_Profile.Count - 1)
                 {
                     fZtTempVolume = (float)((Elution_Profile[find - 1].Intensity_M0 + 3 * Elution_Profile[find].Intensity_M0 + 2 * Elution_Profile[find + 1].Intensity_M0) / 6.0);
-                    if (fZtTempVolume < fThresholdOfInitializationNT2LZ * fMaxVolume)
+                    if (fZtTempVolume < fThresholdOfInitialization * fMaxVolume)
                     {
                         EndTime = Elution_Profile[find].RetTime;
                         break;
@@ -737,7 +737,7 @@ namespace Dimethyl_Quantification
                 }
                 // Raising the cutoff makes both walks stop closer to the apex, so the window can
                 // only narrow or stay the same across passes.
-                fThresholdOfInitializationNT2LZ += 0.01f;
+                fThresholdOfInitialization += 0.01f;
                 i++;
             } while (EndTime - StartTime > 1 && i < 200);
             if (StartTime > 0 && EndTime == -1 && Elution_Profile.Count > 0 && iMaxPeakMZ >= Elution_Profile.Count - 2)
@@ -1138,7 +1138,7 @@ namespace Dimethyl_Quantification
 
                 // A peptide with no protein cannot be matched to a partner and is skipped.
                 if (peptide.Protein == null) { return; }
-                List<double> dique_diff = new List<double>();
+                List<double> scan_errors = new List<double>();
 
                 // The partner must share the protein accession, sequence and charge, and its mass
                 // must lie within 5 ppm. & evaluates every operand, so the mass comparison runs
@@ -1165,14 +1165,14 @@ namespace Dimethyl_Quantification
                     // chosen if every scan scores infinity.
                     if (temp_point_unlabled == null)
                     {
-                        dique_diff.Add(Double.PositiveInfinity);
+                        scan_errors.Add(Double.PositiveInfinity);
                         continue;
                     }
                     float total_profile_unlabeled = profile_unlabled.Intensity_M0 + profile_unlabled.Intensity_M1 + profile_unlabled.Intensity_M2 + profile_unlabled.Intensity_M3 + profile_unlabled.Intensity_M4 + profile_unlabled.Intensity_M5;
                     float total_profile_labeled = temp_point_unlabled.Intensity_M0 + temp_point_unlabled.Intensity_M1 + temp_point_unlabled.Intensity_M2 + temp_point_unlabled.Intensity_M3 + temp_point_unlabled.Intensity_M4 + temp_point_unlabled.Intensity_M5;
                     if (total_profile_labeled == 0 || total_profile_unlabeled == 0)
                     {
-                        dique_diff.Add(Double.PositiveInfinity);
+                        scan_errors.Add(Double.PositiveInfinity);
                         continue;
                     }
                     // Four pxt estimates are made from different isotope ratios. Only those within
@@ -1209,11 +1209,11 @@ namespace Dimethyl_Quantification
                     error_I2I1 += Math.Abs(peptide.fTheoreticIsotopes[2] / peptide.fTheoreticIsotopes[0] - profile_unlabled.Intensity_M2 / profile_unlabled.Intensity_M0) / (profile_unlabled.Intensity_M2 / profile_unlabled.Intensity_M0);
                     // Min throws when none of the four estimates fell inside 0 to bwe. The catch
                     // logs this, and nothing is written for this peptide.
-                    dique_diff.Add(spec_error_from_each_pxt.Min() + error_I2I1);
+                    scan_errors.Add(spec_error_from_each_pxt.Min() + error_I2I1);
                 }
                 // IndexOf picks the first scan holding the smallest score, including when every
                 // score is infinity.
-                int min_error_index = dique_diff.IndexOf(dique_diff.Min());
+                int min_error_index = scan_errors.IndexOf(scan_errors.Min());
                 var peptide_matched = (from q in isotopeProfiles_unlable
                                        where q.ScanNumber == Elution_Profile[min_error_index].ScanNumber
                                        select q).FirstOrDefault();
@@ -1231,7 +1231,7 @@ namespace Dimethyl_Quantification
                     Console.WriteLine(string.Format("->{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11}",
                         peptide.Protein, peptide.Peptide, peptide.nCharge,
                         Elution_Profile[min_error_index].ScanNumber, expTime, peptide.SpecMass, peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1],
-                        Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, dique_diff.Min(), allExperiments.ExperimentsList[experimentIndex + 1].fExperimentTime, peptide_unlabeled.SpecMass,
+                        Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, scan_errors.Min(), allExperiments.ExperimentsList[experimentIndex + 1].fExperimentTime, peptide_unlabeled.SpecMass,
                         peptide_matched.Intensity_M0 / peptide_matched.Intensity_M1)
                         );
                     peptide.dIsotopes[1, 0] = Elution_Profile[min_error_index].Intensity_M0;
@@ -1252,7 +1252,7 @@ namespace Dimethyl_Quantification
                     Console.WriteLine(string.Format("Failed->{0},{1},{2},{3},{4},{5},{6},{7},{8}",
                                             peptide.Protein, peptide.Peptide, peptide.nCharge,
                                             Elution_Profile[min_error_index].ScanNumber, expTime, peptide.SpecMass, peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1],
-                                            Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, dique_diff.Min())
+                                            Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, scan_errors.Min())
                                             );
                 }
             }
@@ -1277,7 +1277,7 @@ namespace Dimethyl_Quantification
             {
 
                 if (peptide.Protein == null) { return; }
-                List<double> dique_diff = new List<double>();
+                List<double> scan_errors = new List<double>();
 
                 PeptideHolder peptide_unlabeled = (from q in (from qq in allExperiments.ExperimentsList[experimentIndex + 1].ProteinsList
                                                               where qq.accession == peptide.Protein
@@ -1295,7 +1295,7 @@ namespace Dimethyl_Quantification
 
                     if (temp_point_unlabled == null)
                     {
-                        dique_diff.Add(Double.PositiveInfinity);
+                        scan_errors.Add(Double.PositiveInfinity);
                         continue;
                     }
 
@@ -1304,7 +1304,7 @@ namespace Dimethyl_Quantification
                     float total_profile_labeled = temp_point_unlabled.Intensity_M0 + temp_point_unlabled.Intensity_M1 + temp_point_unlabled.Intensity_M2 + temp_point_unlabled.Intensity_M3 + temp_point_unlabled.Intensity_M4 + temp_point_unlabled.Intensity_M5;
                     if (total_profile_labeled == 0 || total_profile_unlabeled == 0)
                     {
-                        dique_diff.Add(Double.PositiveInfinity);
+                        scan_errors.Add(Double.PositiveInfinity);
                         continue;
                     }
                     double pxt_from_tip = RateConstantQuantification.numericalSolutionForPxtFromCompeleteProfile(neh, profile_unlabled.Intensity_M0 / total_profile_unlabeled, temp_point_unlabled.Intensity_M0 / total_profile_labeled);
@@ -1336,10 +1336,10 @@ namespace Dimethyl_Quantification
 
                     }
                     // Min throws when no pxt estimate fell inside 0 to bwe. The catch handles it.
-                    dique_diff.Add(spec_error_from_each_pxt.Min());
+                    scan_errors.Add(spec_error_from_each_pxt.Min());
 
                 }
-                int min_error_index = dique_diff.IndexOf(dique_diff.Min());
+                int min_error_index = scan_errors.IndexOf(scan_errors.Min());
                 var peptide_matched = (from q in isotopeProfiles_unlable
                                        where q.ScanNumber == Elution_Profile[min_error_index].ScanNumber
                                        select q).FirstOrDefault();
@@ -1348,7 +1348,7 @@ namespace Dimethyl_Quantification
                     Console.WriteLine(string.Format("->{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11}",
                         peptide.Protein, peptide.Peptide, peptide.nCharge,
                         Elution_Profile[min_error_index].ScanNumber, expTime, peptide.SpecMass, peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1],
-                        Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, dique_diff.Min(), allExperiments.ExperimentsList[experimentIndex + 1].fExperimentTime, peptide_unlabeled.SpecMass,
+                        Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, scan_errors.Min(), allExperiments.ExperimentsList[experimentIndex + 1].fExperimentTime, peptide_unlabeled.SpecMass,
                         peptide_matched.Intensity_M0 / peptide_matched.Intensity_M1)
                         );
                     peptide.dIsotopes[1, 0] = Elution_Profile[min_error_index].Intensity_M0;
@@ -1369,7 +1369,7 @@ namespace Dimethyl_Quantification
                     Console.WriteLine(string.Format("Failed->{0},{1},{2},{3},{4},{5},{6},{7},{8}",
                                             peptide.Protein, peptide.Peptide, peptide.nCharge,
                                             Elution_Profile[min_error_index].ScanNumber, expTime, peptide.SpecMass, peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1],
-                                            Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, dique_diff.Min())
+                                            Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, scan_errors.Min())
                                             );
                 }
             }
@@ -1392,14 +1392,14 @@ namespace Dimethyl_Quantification
 
             try
             {
-                List<double> dique_diff = new List<double>();
+                List<double> scan_errors = new List<double>();
 
                 foreach (var profile_unlabled in Elution_Profile)
                 {
-                    dique_diff.Add(Math.Abs(peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1] - profile_unlabled.Intensity_M0 / profile_unlabled.Intensity_M1));
+                    scan_errors.Add(Math.Abs(peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1] - profile_unlabled.Intensity_M0 / profile_unlabled.Intensity_M1));
                 }
 
-                int min_error_index = dique_diff.IndexOf(dique_diff.Min());
+                int min_error_index = scan_errors.IndexOf(scan_errors.Min());
                 // The scan is chosen before this check, so even a peptide without a protein still
                 // scores every scan.
                 if (peptide.Protein == null) { return; }
@@ -1420,7 +1420,7 @@ namespace Dimethyl_Quantification
                     Console.WriteLine(string.Format("->{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11}",
                         peptide.Protein, peptide.Peptide, peptide.nCharge,
                         Elution_Profile[min_error_index].ScanNumber, expTime, peptide.SpecMass, peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1],
-                        Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, dique_diff.Min(), allExperiments.ExperimentsList[experimentIndex + 1].fExperimentTime, peptide_unlabeled.SpecMass,
+                        Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, scan_errors.Min(), allExperiments.ExperimentsList[experimentIndex + 1].fExperimentTime, peptide_unlabeled.SpecMass,
                         profile_matched.Intensity_M0 / profile_matched.Intensity_M1)
                         );
                     peptide.dIsotopes[1, 0] = Elution_Profile[min_error_index].Intensity_M0;
@@ -1441,7 +1441,7 @@ namespace Dimethyl_Quantification
                     Console.WriteLine(string.Format("Failed->{0},{1},{2},{3},{4},{5},{6},{7},{8}",
                                             peptide.Protein, peptide.Peptide, peptide.nCharge,
                                             Elution_Profile[min_error_index].ScanNumber, expTime, peptide.SpecMass, peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1],
-                                            Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, dique_diff.Min())
+                                            Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, scan_errors.Min())
                                             );
                 }
 
@@ -1467,7 +1467,7 @@ namespace Dimethyl_Quantification
                 return;
             try
             {
-                List<double> dique_diff = new List<double>();
+                List<double> scan_errors = new List<double>();
 
                 Console.WriteLine("start-->");
 
@@ -1478,10 +1478,10 @@ namespace Dimethyl_Quantification
                     float error_1II0 = Math.Abs(peptide.fTheoreticIsotopes[1] / peptide.fTheoreticIsotopes[0] - profile_unlabled.Intensity_M1 / profile_unlabled.Intensity_M0) / (profile_unlabled.Intensity_M1 / profile_unlabled.Intensity_M0);
                     error_1II0 += Math.Abs(peptide.fTheoreticIsotopes[2] / peptide.fTheoreticIsotopes[0] - profile_unlabled.Intensity_M2 / profile_unlabled.Intensity_M0) / (profile_unlabled.Intensity_M2 / profile_unlabled.Intensity_M0);
                     Console.Write(error_1II0.ToString() + ",");
-                    dique_diff.Add(error_1II0);
+                    scan_errors.Add(error_1II0);
                 }
                 Console.WriteLine("End-->");
-                int min_error_index = dique_diff.IndexOf(dique_diff.Min());
+                int min_error_index = scan_errors.IndexOf(scan_errors.Min());
                 if (peptide.Protein == null) { return; }
                 var protein_matched = (from q in allExperiments.ExperimentsList[experimentIndex + 1].ProteinsList
                                        where q.accession == peptide.Protein
@@ -1498,7 +1498,7 @@ namespace Dimethyl_Quantification
                     Console.WriteLine(string.Format("->{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11}",
                         peptide.Protein, peptide.Peptide, peptide.nCharge,
                         Elution_Profile[min_error_index].ScanNumber, expTime, peptide.SpecMass, peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1],
-                        Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, dique_diff.Min(), allExperiments.ExperimentsList[experimentIndex + 1].fExperimentTime, peptide_unlabeled.SpecMass,
+                        Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, scan_errors.Min(), allExperiments.ExperimentsList[experimentIndex + 1].fExperimentTime, peptide_unlabeled.SpecMass,
                         profile_matched.Intensity_M0 / profile_matched.Intensity_M1)
                         );
                     peptide.dIsotopes[1, 0] = Elution_Profile[min_error_index].Intensity_M0;
@@ -1519,7 +1519,7 @@ namespace Dimethyl_Quantification
                     Console.WriteLine(string.Format("Failed->{0},{1},{2},{3},{4},{5},{6},{7},{8}",
                                             peptide.Protein, peptide.Peptide, peptide.nCharge,
                                             Elution_Profile[min_error_index].ScanNumber, expTime, peptide.SpecMass, peptide.fTheoreticIsotopes[0] / peptide.fTheoreticIsotopes[1],
-                                            Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, dique_diff.Min())
+                                            Elution_Profile[min_error_index].Intensity_M0 / Elution_Profile[min_error_index].Intensity_M1, scan_errors.Min())
                                             );
                 }
 

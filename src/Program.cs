@@ -736,17 +736,17 @@ namespace Dimethyl_Quantification
                 return false;
             }
             // set current directory to be wherever the input filename directory is with an ending "\"
-            string tfs = args[0].Replace("files.txt", "").Trim();
-            Console.WriteLine("new path" + tfs.Length.ToString());
-            Console.WriteLine(tfs);
-            if(tfs.Length==0)
+            string inputDirectory = args[0].Replace("files.txt", "").Trim();
+            Console.WriteLine("new path" + inputDirectory.Length.ToString());
+            Console.WriteLine(inputDirectory);
+            if(inputDirectory.Length==0)
             {
-                tfs = Directory.GetCurrentDirectory();
+                inputDirectory = Directory.GetCurrentDirectory();
             }
-            Directory.SetCurrentDirectory(tfs);
+            Directory.SetCurrentDirectory(inputDirectory);
 
             // check whether .csv exists
-            DirectoryInfo hdDirectoryInWhichToSearch = new DirectoryInfo(tfs);
+            DirectoryInfo hdDirectoryInWhichToSearch = new DirectoryInfo(inputDirectory);
             // The run refuses to start while any .csv file is in the input directory.
             if (hdDirectoryInWhichToSearch.GetFiles().ToList().Where(x => x.Extension == ".csv").Count() > 0)
             {
@@ -889,42 +889,42 @@ namespace Dimethyl_Quantification
             double ic = BasicFunctions.computeMassOfDimethylLabelingChannels(Constants.Dimethyl_labeling_Channel.Intermediate);
             double hc = BasicFunctions.computeMassOfDimethylLabelingChannels(Constants.Dimethyl_labeling_Channel.Heavy);
 
-            bool lcmartch = false;
-            bool icmartch = false;
-            bool hcmartch = false;
+            bool lcMatch = false;
+            bool icMatch = false;
+            bool hcMatch = false;
 
             int matchindex = -1;
             for (int jj = 0; jj < labled.dModMasses.Count; jj++)
             {
                 if (BasicFunctions.getMassDiffInPPM(labled.dModMasses[jj],lc) < 10)
                 {
-                    lcmartch = true;
+                    lcMatch = true;
                     matchindex = jj;
                     break;
                 }
                 else if (BasicFunctions.getMassDiffInPPM(labled.dModMasses[jj], ic) < 10)
                 {
-                    icmartch = true;
+                    icMatch = true;
                     matchindex = jj;
                     break;
                 }
                 else if (BasicFunctions.getMassDiffInPPM(labled.dModMasses[jj], hc) < 10)
                 {
-                    hcmartch = true;
+                    hcMatch = true;
                     matchindex = jj;
                     break;
                 }
 
             }
 
-            if(lcmartch)
+            if(lcMatch)
             {
                 labled.SeqMass += (ic - lc) / (labled.nCharge);
                 labled.SpecMass += (ic - lc) / (labled.nCharge);
                 labled.dModMasses[matchindex] = ic;
 
             }
-            else  if (icmartch)
+            else  if (icMatch)
             {
                 unlabled.SeqMass -= (ic - lc) / (labled.nCharge);
                 unlabled.SpecMass -= (ic - lc) / (labled.nCharge);
@@ -932,7 +932,7 @@ namespace Dimethyl_Quantification
                 // which assumes both lists have the same layout.
                 unlabled.dModMasses[matchindex] = lc;
             }
-            else if (hcmartch)
+            else if (hcMatch)
             {
                 unlabled.SeqMass -= (hc - lc) / (labled.nCharge);
                 unlabled.SpecMass -= (hc - lc) / (labled.nCharge);

@@ -22,7 +22,7 @@ namespace Dimethyl_Quantification.utils
         public static List<IsotopeProfileLight> getIsotopeProfilesFromMS1( List<Spectrum> ms1, float fStartElution, float fEndElution, double dMonoPrecur, int nCharge)
         {
 
-            int ctr = 0;
+            int iMaxPeakIndex = 0;
 
 
             List<IsotopeProfile> lstIsotopeProfile = new List<IsotopeProfile>();
@@ -103,7 +103,7 @@ namespace Dimethyl_Quantification.utils
                                 dIntensity_0 = ms1[i].intensity[j];
                                 // Records the index of the chosen M0 peak, which is the right-hand
                                 // anchor of the preceding-peak search.
-                                ctr = j;
+                                iMaxPeakIndex = j;
                             }
 
                         }
@@ -196,36 +196,36 @@ namespace Dimethyl_Quantification.utils
                             // Walks left from the chosen M0 peak looking for peaks 1/4, 1/3, 1/2,
                             // 2/3 and one full isotope spacing below it, which would mean M0 is
                             // really a later peak of another envelope.
-                            for (int k = ctr; k >= 0; k--)
+                            for (int k = iMaxPeakIndex; k >= 0; k--)
                             {
 
                                 // Branch order matters: a peak that fits more than one spacing
                                 // takes the first matching branch.
-                                if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13/3) <= deltaDeltaMassDAa)
+                                if (Math.Abs(ms1[i].moverZ[iMaxPeakIndex] - ms1[i].moverZ[k] - Constants.deltaC13/3) <= deltaDeltaMassDAa)
                                 {
                                     dIntensity_M3 = ms1[i].intensity[k];
 
                                 }
-                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13/2) <= deltaDeltaMassDAa)
+                                else if (Math.Abs(ms1[i].moverZ[iMaxPeakIndex] - ms1[i].moverZ[k] - Constants.deltaC13/2) <= deltaDeltaMassDAa)
                                 {
                                     dIntensity_M2 = ms1[i].intensity[k];
 
                                 }
-                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k]- 2*Constants.deltaC13/3) <= deltaDeltaMassDAa) 
+                                else if (Math.Abs(ms1[i].moverZ[iMaxPeakIndex] - ms1[i].moverZ[k]- 2*Constants.deltaC13/3) <= deltaDeltaMassDAa) 
                                 {
                                       dIntensity_M1 = ms1[i].intensity[k]; 
                                 }
-                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13) <= deltaDeltaMassDAa)
+                                else if (Math.Abs(ms1[i].moverZ[iMaxPeakIndex] - ms1[i].moverZ[k] - Constants.deltaC13) <= deltaDeltaMassDAa)
                                 {
                                     dIntensity_M0 = ms1[i].intensity[k];
 
                                 }
-                                else if (Math.Abs(ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13/4) <= deltaDeltaMassDAa)
+                                else if (Math.Abs(ms1[i].moverZ[iMaxPeakIndex] - ms1[i].moverZ[k] - Constants.deltaC13/4) <= deltaDeltaMassDAa)
                                 {
                                     dIntensity_P1 = ms1[i].intensity[k];
 
                                 }
-                                else if (ms1[i].moverZ[ctr] - ms1[i].moverZ[k] - Constants.deltaC13 > deltaDeltaMassDAa*7)
+                                else if (ms1[i].moverZ[iMaxPeakIndex] - ms1[i].moverZ[k] - Constants.deltaC13 > deltaDeltaMassDAa*7)
                                 {
                                     break;
                                 }
@@ -706,10 +706,10 @@ namespace Dimethyl_Quantification.utils
         public static double[] alignmentTest(List<PeptideEntry> source, List<PeptideEntry> dst)
         {
 
-            var xyStabDriftV2 = source.Select(x => new { id = x.Peptide + "_" + x.nCharge.ToString(), rt = x.dRetTime }).ToList();
-            var xyFaimsV2 = dst.Select(x => new { id = x.Peptide + "_" + x.nCharge.ToString(), rt = x.dRetTime }).ToList();
+            var xySource = source.Select(x => new { id = x.Peptide + "_" + x.nCharge.ToString(), rt = x.dRetTime }).ToList();
+            var xyDst = dst.Select(x => new { id = x.Peptide + "_" + x.nCharge.ToString(), rt = x.dRetTime }).ToList();
 
-            var ids = xyStabDriftV2.Join(xyFaimsV2,
+            var ids = xySource.Join(xyDst,
                      s => s.id,
                      d => d.id,
                      (s, d) => new {rt_s= s.rt/60, rt_d = d.rt / 60}).ToList();

@@ -375,7 +375,7 @@ namespace Dimethyl_Quantification.utils
                             if (reader.NodeType != XmlNodeType.EndElement)
                             {
                                 reader.Read();
-                                bool isoalates = false;
+                                bool moverZArray = false;
                                 bool intensities = false;
                                 bool is32Bit = false;
                                 bool isZlib = false;
@@ -387,7 +387,7 @@ namespace Dimethyl_Quantification.utils
                                         if (!string.IsNullOrEmpty(name))
                                         {
                                             if (name == "m/z array")
-                                                isoalates = true;
+                                                moverZArray = true;
                                             else if (name == "intensity array")
                                                 intensities = true;
                                             else if (name == "32-bit float")
@@ -412,7 +412,7 @@ namespace Dimethyl_Quantification.utils
                                         {
                                             spectrum.intensity = readBinaryDataAsFloat(temp_binarystring, is32Bit, isZlib);
                                         }
-                                        if (isoalates)
+                                        if (moverZArray)
                                         {
                                             spectrum.moverZ = readBinaryDataAsFloat(temp_binarystring, is32Bit, isZlib);
                                         }
